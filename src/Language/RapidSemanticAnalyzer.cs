@@ -3,7 +3,6 @@ using ActiproSoftware.Text;
 using ActiproSoftware.Text.Parsing;
 using RobotStudio.Resources;
 using RobotStudio.Services.RobApi;
-using RobotStudio.Services.Util;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
