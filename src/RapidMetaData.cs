@@ -171,7 +171,10 @@ namespace RobotStudio.Services.Rapid
         {
             RapidMetaDataArgument result;
 
-            Arguments.TryGetValue(name, out result);
+            if (name != null)
+                Arguments.TryGetValue(name, out result);
+            else
+                result = null;
 
             return result;
         }

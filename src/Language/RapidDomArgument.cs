@@ -26,9 +26,9 @@ namespace RobotStudio.Services.Rapid.Language
         public RapidDomExpression Value { get; private set; }
 
         /// <summary>
-        /// The argument is named after its parameter, so ParameterSymbol must not be null.
+        /// The argument is named after its parameter; null when no parameter was matched.
         /// </summary>
-        public override string Name { get { return this.ParameterSymbol.Name; } }
+        public override string Name { get { return this.ParameterSymbol?.Name; } }
 
         /// <summary>
         /// For an omitted optional argument this yields a single null child.
@@ -43,7 +43,7 @@ namespace RobotStudio.Services.Rapid.Language
             // Value is written as an empty element when the argument was omitted.
             elem.Add(
                 new XAttribute("argumentType", this.Type),
-                new XAttribute("parameter", this.ParameterSymbol.Url),
+                this.ParameterSymbol == null ? null : new XAttribute("parameter", this.ParameterSymbol.Url),
                 new XElement("Value", this.Value?.ToXml()));
         }
     }

@@ -90,7 +90,7 @@ namespace RobotStudio.Services.Rapid.Language
         }
     }
 
-    public class RapidParser : LLParserBase
+    public partial class RapidParser : LLParserBase
     {
         #region Constructors
         public RapidParser() : base(new RapidGrammar())
