@@ -449,7 +449,7 @@ namespace RobotStudio.Services.Rapid
 
         private bool ExtendWhitespace(RapidDomElement elem)
         {
-            return elem is RapidDomStatement || elem is RapidDomDataDeclaration || elem is RapidDomCollectionElem;
+            return elem is RapidDomStatement || elem is RapidDomDataDeclaration || elem is RapidDomRoutine || elem is RapidDomCollectionElem;
         }
         
 

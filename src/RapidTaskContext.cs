@@ -248,7 +248,10 @@ namespace RobotStudio.Services.Rapid
       }
       _codeDocumentRefCounts.Add(doc, 1);
       doc.ParseDataChanged += doc_ParseDataChanged;
-      UpdateSymbolTableFromParseData(doc);
+      // Parse data that arrived before the subscription is merged, and the other documents are
+      // analysed again against it, as a change event would have done.
+      if (UpdateSymbolTableFromParseData(doc))
+        PerformSemanticAnalysis(doc);
     }
 
     public void LoadDirectoryFiles(string dir)

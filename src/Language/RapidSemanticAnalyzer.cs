@@ -713,7 +713,7 @@ namespace RobotStudio.Services.Rapid.Language
               if (literal.DataType == _numType || literal.DataType == _dnumType)
               {
                 double val;
-                if (double.TryParse(literal.ToString(), out val))
+                if (double.TryParse(literal.ToString(), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out val))
                 {
                   if (!arg.InLimits(val))
                     ReportDiagnostic(ParseErrorLevel.Warning, domArg.AstNode, Resource.WarningOutsideLimits + ": " + arg.LimitsText);
@@ -1148,7 +1148,7 @@ namespace RobotStudio.Services.Rapid.Language
           // component actually follows it.
           if (record == null)
           {
-            ReportError(node, Resource.SemanticErrorNotRecord, node);
+            ReportError(node, Resource.SemanticErrorNotRecord, new RapidDomDataType(symbolType, 0).DisplayName);
             return null;
           }
           var compName = compNode.Value;
@@ -1203,8 +1203,11 @@ namespace RobotStudio.Services.Rapid.Language
       // operands pass.
       if (expectedType.Name == "ANYTYPE#")
         return true;
-      if (expectedType.NumDimensions != expectedType.NumDimensions)
-        return false; // caller should do report
+      if (type.NumDimensions != expectedType.NumDimensions)
+      {
+        ReportError(nodeExtentForReport, Resource.SemanticErrorTypeMismatch, expectedType.DisplayName);
+        return false;
+      }
       var symType = type.Symbol;
       var symExpType = expectedType.Symbol;
       // Aliases on both sides are reduced to their target types before the comparison, so an alias

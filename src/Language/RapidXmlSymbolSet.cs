@@ -44,7 +44,7 @@ namespace RobotStudio.Services.Rapid.Language
                     rec.Components.Add(new RapidSymbolRecordComponent
                     {
                         Name = (string)c.Attribute("name"),
-                        Url = MapUrl((string)c.Attribute("url")),
+                        Url = ChildUrl(rec, (string)c.Attribute("url")),
                         DataType = (string)c.Attribute("dataType"),
                         RecordType = rec,
                         ScopeUrl = rec.Url,
@@ -93,7 +93,7 @@ namespace RobotStudio.Services.Rapid.Language
                 .Select(p => new RapidSymbolParameter
                 {
                     Name = (string)p.Attribute("name"),
-                    Url = MapUrl((string)p.Attribute("url")),
+                    Url = ChildUrl(routine, (string)p.Attribute("url")),
                     ScopeUrl = routine.Url,
                     DataType = (string)p.Attribute("dataType"),
                     Kind = RapidSymbolDataDeclarationKind.Parameter,
@@ -125,6 +125,12 @@ namespace RobotStudio.Services.Rapid.Language
             if (_taskUrl == null || parts.Count < 3)
                 return url;
             return _taskUrl.Value.Append(string.Join("/", parts.Skip(2)));
+        }
+
+        // A parameter or component URL follows its owner's URL (it is re-rooted only when the owner is).
+        static RapidUrl ChildUrl(RapidSymbol owner, string url)
+        {
+            return owner.Url.Append(new RapidUrl(url).Parts.Last());
         }
 
         static int ParseInt(XElement e, string name)

@@ -133,13 +133,18 @@ namespace ActiproSoftware.Text.Parsing.Implementation
         public IParseTarget Target { get; }
     }
 
-    // Parses each request on the thread pool, then notifies the request's target once with the result.
+    // Parses each request on the thread pool, one at a time in queue order, then notifies the request's target once with the result.
     // A parse that throws is traced and its target is not notified.
     public class ThreadedParseRequestDispatcher : IParseRequestDispatcher
     {
+        private readonly object _sync = new object();
+        private Task _last = Task.CompletedTask;
+
+        // Requests run one at a time, in the order they were queued.
         public void QueueRequest(IParseRequest request)
         {
-            Task.Run(() =>
+            lock (_sync)
+                _last = _last.ContinueWith(_ =>
             {
                 try
                 {
@@ -151,7 +156,7 @@ namespace ActiproSoftware.Text.Parsing.Implementation
                 {
                     Trace.TraceError("Parse request {0} failed: {1}", request.ParseHashKey, ex);
                 }
-            });
+            }, TaskScheduler.Default);
         }
     }
 }
