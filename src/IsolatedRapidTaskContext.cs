@@ -78,10 +78,10 @@ namespace RobotStudio.Services.Rapid
 						doc.GetDocumentId(),
 						data.Symbols.Values,
 						taskModulePath);
-
-					SymbolTable = sourceSymbolTable;
 				}
 			}
+
+			SymbolTable = sourceSymbolTable;
 		}
 
 		public static IsolatedRapidTaskContext GetRapidTaskContext(

@@ -47,13 +47,17 @@ namespace RobotStudio.Services.Rapid
         }
 
         /// <summary>
-        /// Rebuilds the list from one span covering the whole snapshot, so each call replays every
-        /// queued operation from scratch and returns the complete new text.
+        /// Rebuilds the list from one span covering the whole snapshot and clears the per-run state,
+        /// so each call replays every queued operation from scratch and returns the complete new text.
         /// </summary>
         public string Apply()
         {
             _first = new TextEditNode();
             _first.Range = _document.Snapshot.TextRange;
+            _insertedElements.Clear();
+            _lastCollectioNodeDict.Clear();
+            _tempNodes.Clear();
+            _removedElements.Clear();
 
             foreach (var op in _operations)
             {

@@ -29,13 +29,14 @@ namespace RobotStudio.Services.Rapid.Language
         }
 
         /// <summary>
-        /// A shallow copy: symbol maps, warnings and syntax results are shared with the source,
-        /// while semantic errors start empty and no pending hidden-symbols task is carried over.
+        /// A shallow copy: symbol maps and syntax results are shared with the source,
+        /// while semantic errors and warnings start empty and no pending hidden-symbols task is carried over.
         /// </summary>
         internal RapidParseData Copy()
         {
             RapidParseData copy = (RapidParseData)MemberwiseClone();
             copy.SemanticErrors = new List<IParseError>();
+            copy.Warnings = new List<IParseError>();
             copy.PendingHiddenSymbolsTask = null;
 
             return copy;

@@ -91,7 +91,8 @@ namespace Rapid.Tests
 
             var iso = IsolatedRapidTaskContext.GetRapidTaskContext(conn, source, "Edit.mod");
             Assert.Same(iso, IsolatedRapidTaskContext.GetRapidTaskContext(conn, source, "Edit.mod"));
-            Assert.NotSame(iso, IsolatedRapidTaskContext.GetRapidTaskContext(conn, source, "Other.mod"));
+            var other = IsolatedRapidTaskContext.GetRapidTaskContext(conn, source, "Other.mod");
+            Assert.NotSame(iso, other);
             Assert.Same(source.BaseSymbolTableComplete, iso.BaseSymbolTableComplete);
 
             var data = TestHost.Open(iso, "Edit.mod", "MODULE Edit\nPROC main()\n  Helper;\n  Later;\nENDPROC\nENDMODULE\n", out ICodeDocument doc);
@@ -106,6 +107,8 @@ namespace Rapid.Tests
             for (int i = 0; i < 100 && ((RapidParseData)doc.ParseData).Errors.Any(); i++)
                 await Task.Delay(20);
             Assert.Empty(((RapidParseData)doc.ParseData).Errors);
+            // A context that had no document when the source changed takes the new table too.
+            Assert.True(await other.WaitForSymbol(new RapidUrl("/RAPID/T_ROB1/Extra/Later")));
 
             iso.ReleaseDocument(doc);
             Assert.NotSame(iso, IsolatedRapidTaskContext.GetRapidTaskContext(conn, source, "Edit.mod"));

@@ -140,6 +140,7 @@ namespace Rapid.Tests
                 + "  PROC other()\n    a := 3;\n  ENDPROC\nENDMODULE\n";
             string text = tx.Apply();
             Assert.Equal(expected, text);
+            Assert.Equal(expected, tx.Apply());
 
             RapidEditTransaction.CreateTextChange(doc, tx.OriginalText, text).Apply();
             Assert.Equal(expected, doc.CurrentSnapshot.GetText(LineTerminator.Newline));
@@ -161,7 +162,12 @@ namespace Rapid.Tests
             tx.DeleteElement(main);
             tx.DeleteElement(first);
             tx.ReplaceElement("7", second.Value);
-            Assert.Equal(Edit.Replace("  PROC main()\n    a := 1;\n    a := a + 2;\n  ENDPROC\n", ""), tx.Apply());
+            string deleted = Edit.Replace("  PROC main()\n    a := 1;\n    a := a + 2;\n  ENDPROC\n", "");
+            Assert.Equal(deleted, tx.Apply());
+            Assert.Equal(deleted, tx.Apply());
+            // An operation queued after a call is applied with the earlier ones on the next call.
+            tx.InsertElementLast(Text("VAR num c;"), dom.Module.DataDeclarations);
+            Assert.Equal(deleted.Replace("a := 1;\n", "a := 1;\n  VAR num c;\n"), tx.Apply());
 
             // An element inserted in the transaction can be the reference of a later insert; an element
             // replaces another with its source text.

@@ -48,13 +48,18 @@ namespace Rapid.Tests
             Assert.True(ctx.WaitForSymbol("/RAPID/T_ROB1/LibA/helper").Result);
             Assert.Same(libDoc, ctx.GetDocumentFromDocumentId("liba"));
             Assert.Equal(new[] { libDoc, userDoc }.OrderBy(d => d.GetDocumentId()), ctx.GetCodeDocuments().OrderBy(d => d.GetDocumentId()));
+            ctx.MetaData.AddDocument("<Meta><Edit><Instruction name=\"WaitTime\"><Argument name=\"Time\" maxvalue=\"10\" /></Instruction></Edit></Meta>");
+            TestHost.Open(ctx, "Warn", "MODULE Warn\nPROC w()\n  WaitTime 99;\nENDPROC\nENDMODULE\n", out var warnDoc);
 
             // Renaming the procedure in LibA makes the call in UserB an error, and back again.
             Change(ctx, libDoc, Lib.Replace("helper", "helper2"));
             Assert.Equal("Identifier 'helper' not found.", Assert.Single(((RapidParseData)userDoc.ParseData).Errors).Description);
             Change(ctx, libDoc, Lib);
             Assert.Empty(((RapidParseData)userDoc.ParseData).Errors);
+            // Each analysis starts its warnings anew, so analysing a module again adds none.
+            Assert.Single(((RapidParseData)warnDoc.ParseData).Errors);
 
+            ctx.ReleaseDocument(warnDoc);
             ctx.ReleaseDocument(libDoc);
             Assert.Null(ctx.SymbolTable.GetSymbolFromUrl("/RAPID/T_ROB1/LibA/helper"));
             Assert.Null(ctx.GetDocumentFromDocumentId("LibA"));
