@@ -97,7 +97,13 @@ namespace RobotStudio.Services.Rapid.Language
     {
       try
       {
+        // Hidden symbols fetched on demand belong to the old connection, so they are cleared
+        // along with the cache, before anything is reloaded. Every change the manager makes to a
+        // context's table reads and replaces the whole table, so it is made under the context's
+        // lock, and no change made at the same time is lost.
         _hiddenSymbols.Clear();
+        foreach (var ctx in _taskContexts.Values)
+          lock (ctx) ctx.SymbolTable = ctx.SymbolTable.ClearHiddenSymbols();
 
         // Update task contexts
         IEnumerable<string> taskNames = await _conn.GetCached().Information.GetTaskNamesAsync();
@@ -115,9 +121,6 @@ namespace RobotStudio.Services.Rapid.Language
         // Reload task contexts
         foreach (var taskName in _taskContexts.Values)
         {
-          // Hidden symbols fetched on demand belong to the old connection, so they are cleared
-          // along with the cache.
-          taskName.SymbolTable = taskName.SymbolTable.ClearHiddenSymbols();
           LoadTaskSymbols(taskName);
         }
 
@@ -169,7 +172,7 @@ namespace RobotStudio.Services.Rapid.Language
 
         _taskContexts.Add(taskName, context);
         if (_globalSymbols != null)
-          context.SymbolTable = context.SymbolTable.SetGlobalSymbols(_globalSymbols);
+          lock (context) context.SymbolTable = context.SymbolTable.SetGlobalSymbols(_globalSymbols);
         
         LoadTaskSymbols(context);
       }
@@ -264,7 +267,7 @@ namespace RobotStudio.Services.Rapid.Language
         var otherModules = ctx.SymbolTable.GetTaskSymbolSegment().Where(s => !string.Equals(s.Url.ModuleName, moduleName));
         otherModules = otherModules.Concat(domSyms);
 
-        ctx.SymbolTable = ctx.SymbolTable.SetTaskSymbols(otherModules, ctx.TaskUrl);
+        lock (ctx) ctx.SymbolTable = ctx.SymbolTable.SetTaskSymbols(otherModules, ctx.TaskUrl);
       }
       catch (Exception ex)
       {
@@ -304,7 +307,7 @@ namespace RobotStudio.Services.Rapid.Language
         var otherTaskSymbols = ctx.SymbolTable.GetTaskSymbolSegment().Where(s => s.Url.ModuleName.StartsWith("#"));
         otherTaskSymbols = otherTaskSymbols.Concat(domSysSyms).ToArray();
 
-        ctx.SymbolTable = ctx.SymbolTable.SetTaskSymbols(otherTaskSymbols, ctx.TaskUrl);
+        lock (ctx) ctx.SymbolTable = ctx.SymbolTable.SetTaskSymbols(otherTaskSymbols, ctx.TaskUrl);
       }
       catch (Exception ex)
       {
@@ -401,7 +404,7 @@ namespace RobotStudio.Services.Rapid.Language
 
         var syms = ConvertSymbols(taskSyms).ToArray();
 
-        ctx.SymbolTable = ctx.SymbolTable.SetTaskSymbols(syms.Distinct().ToArray(), ctx.TaskUrl);
+        lock (ctx) ctx.SymbolTable = ctx.SymbolTable.SetTaskSymbols(syms.Distinct().ToArray(), ctx.TaskUrl);
       }
       catch (Exception ex)
       {
@@ -443,7 +446,7 @@ namespace RobotStudio.Services.Rapid.Language
       // New globals are pushed into every task context that already exists; contexts made later
       // take them in GetTaskContext.
       foreach (var taskCtx in _taskContexts.Values)
-        taskCtx.SymbolTable = taskCtx.SymbolTable.SetGlobalSymbols(_globalSymbols);
+        lock (taskCtx) taskCtx.SymbolTable = taskCtx.SymbolTable.SetGlobalSymbols(_globalSymbols);
     }
 
     private IEnumerable<RapidSymbol> ConvertSymbols(IEnumerable<RobSymbol> robSyms)
@@ -660,6 +663,8 @@ namespace RobotStudio.Services.Rapid.Language
     /// </summary>
     internal Task<RapidParseData> HandleMissingHiddenSymbols(ICodeDocument doc, RapidTaskContext ctx, IEnumerable<string> missingSymbols)
     {
+      // The analysis that asks is still running, so the document holds older parse data.
+      var olderParseData = doc.ParseData;
       return Task.Run(() =>
       {
         List<RapidSymbol> syms = new List<RapidSymbol>();
@@ -727,7 +732,10 @@ namespace RobotStudio.Services.Rapid.Language
           }
         }
 
-        ctx.SymbolTable = ctx.SymbolTable.AddHiddenSymbols(syms);
+        // The lookup can end before the document holds the parse data it was started for, and
+        // setting the table would then not analyse that; so it waits for it, for a bounded time.
+        System.Threading.SpinWait.SpinUntil(() => !ReferenceEquals(doc.ParseData, olderParseData), 5000);
+        lock (ctx) ctx.SymbolTable = ctx.SymbolTable.AddHiddenSymbols(syms);
         return (RapidParseData)doc.ParseData;
       });
     }

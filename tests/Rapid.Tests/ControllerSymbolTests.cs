@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using ActiproSoftware.Text;
 using ActiproSoftware.Text.Parsing;
@@ -173,18 +174,21 @@ namespace Rapid.Tests
             using var conn = Controller();
             conn.AddAt("/RAPID/Secret", new RobSymbolFunction { DataType = "num", ClassificationKey = RobClassificationKey.System });
             conn.AddAt("/RAPID/Secret/v", new RobSymbolParameter { DataType = "num", ParameterNum = 1, Required = true });
+            conn.AddAt("/RAPID/Hrec", new RobSymbolRecord { ClassificationKey = RobClassificationKey.System });
+            conn.AddAt("/RAPID/Hrec/c", new RobSymbolRecordComponent { DataType = "num", ComponentNum = 1 });
+            conn.AddAt("/RAPID/hvar", new RobSymbolVariable { DataType = "num", ClassificationKey = RobClassificationKey.System });
             RapidTaskContext ctx = Context(conn);
-            const string text = "MODULE User\n  PROC main()\n    VAR num n;\n    n := Secret(1) + Later;\n  ENDPROC\nENDMODULE\n";
+            const string text = "MODULE User\n  VAR Hrec r;\n  PROC main()\n    r.c := Secret(hvar) + Later;\n  ENDPROC\nENDMODULE\n";
             RapidParseData pd = TestHost.Open(ctx, "User", text, out ICodeDocument doc);
             Assert.Contains("Later", Assert.Single(Errors(pd)));
 
-            // The miss is cached: a symbol added later stays unknown until a reconnect clears the cache.
+            // The miss is cached: a symbol added later stays unknown until a reconnect clears the cache,
+            // when every name of the open document is looked up again.
             conn.AddAt("/RAPID/Later", new RobSymbolVariable { DataType = "num", ClassificationKey = RobClassificationKey.System });
             doc.SetText(text + "\n");
             Assert.Single(Errors(TestHost.Wait(doc)));
-            ctx.ReleaseDocument(doc);
             conn.SetConnected(true);
-            Assert.Empty(TestHost.Open(ctx, "User", text, out doc).Errors);
+            Assert.True(SpinWait.SpinUntil(() => !((RapidParseData)doc.ParseData).Errors.Any(), 5000));
         }
 
         [Fact]
