@@ -245,6 +245,7 @@ namespace RobotStudio.Services.RobApi
         public string Name;
         public string Text;
         public RobModuleAttributes Attributes;
+        public int ChangeCount;
     }
 
     public class RobFileTransfer

@@ -91,11 +91,11 @@ namespace RobotStudio.Services.RobApi
             return Apply(t, m, m.Text.Substring(0, start) + text + m.Text.Substring(end));
         });
 
-        // Stores the text; when the MODULE header names another module, renames the module and its symbols.
+        // Stores the text and raises the module's change count; when the MODULE header names another module, renames the module and its symbols.
         private RobSetTextResult Apply(RobTask t, RobModule m, string text)
         {
             m.Text = text.Replace("\r\n", "\n");
-            var result = new RobSetTextResult { ChangeCount = 1 };
+            var result = new RobSetTextResult { ChangeCount = ++m.ChangeCount };
             Match header = Regex.Match(m.Text, @"^\s*MODULE\s+(\w+)", RegexOptions.IgnoreCase | RegexOptions.Multiline);
             if (header.Success && !Eq(header.Groups[1].Value, m.Name))
             {

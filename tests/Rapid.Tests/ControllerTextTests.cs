@@ -78,7 +78,7 @@ namespace Rapid.Tests
             Assert.Equal(new[] { 8 }, BreakpointLines(conn));
 
             Edit(doc, "MODULE Main", "MODULE Second");
-            await ctx.ApplyChangesToController(doc, true);
+            Assert.Equal(2, await ctx.ApplyChangesToController(doc, true));
             Assert.Equal("Second", doc.GetDocumentId());
             Assert.Same(doc, ctx.GetDocumentFromDocumentId("Second"));
             Assert.Equal(doc.CurrentSnapshot.GetText(LineTerminator.Newline), await ModuleText(conn, "Second"));
@@ -97,13 +97,14 @@ namespace Rapid.Tests
             await conn.Rapid.SetTextRange("T_ROB1", "Main", RobReplaceMode.End, new RobPosExt(new RobPos(), new RobPos(9, 10)), tail, RobQueryMode.None);
 
             Assert.Null(await ctx.ApplyChangesToController(doc, false));
+            int writes = 1;
 
             async Task Check(string from, string to, string failFirst = null)
             {
                 Edit(doc, from, to);
                 if (failFirst != null)
                     conn.FailNext(failFirst, RobApiHResult.InvalidArgument);
-                Assert.Equal(1, await ctx.ApplyChangesToController(doc, false));
+                Assert.Equal(++writes, await ctx.ApplyChangesToController(doc, false));
                 Assert.Equal(doc.CurrentSnapshot.GetText(LineTerminator.Newline) + tail, await ModuleText(conn));
                 Assert.Same(doc.CurrentSnapshot, doc.GetControllerSnapshot());
             }
