@@ -12,15 +12,10 @@ namespace RobotStudio.API.Internal
 
 namespace DRAVEVIO.Robotics.RobotStudio.Diagnostics
 {
-    // Keeps logged exceptions in memory for tests.
+    // Keeps logged exceptions in memory.
     public static class ApplicationLogger
     {
         private static readonly List<Exception> _exceptions = new List<Exception>();
-
-        public static IReadOnlyList<Exception> Exceptions
-        {
-            get { lock (_exceptions) return _exceptions.ToArray(); }
-        }
 
         public static void LogException(Exception ex) => LogException(ex, false);
 
@@ -36,12 +31,6 @@ namespace DRAVEVIO.Robotics.RobotStudio.Diagnostics
             lock (_exceptions)
                 if (!_exceptions.Exists(e => e.GetType() == ex.GetType() && e.Message == ex.Message))
                     _exceptions.Add(ex);
-        }
-
-        public static void Clear()
-        {
-            lock (_exceptions)
-                _exceptions.Clear();
         }
     }
 }

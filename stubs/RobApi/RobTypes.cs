@@ -28,13 +28,13 @@ namespace RobotStudio.Services.RobApi
     }
 
     [Flags]
-    public enum RobSymbolTransferMode { None = 0, In = 1, InOut = 2, Pers = 4 }
+    public enum RobSymbolTransferMode { In = 1, InOut = 2, Pers = 4 }
     public enum RobSymbolValueType { Value = 0, Hardware }
-    public enum RobSymbolStorage { Static = 0, Volatile }
+    public enum RobSymbolStorage { }
     [Flags]
     public enum RobModuleAttributes { None = 0, UserModule = 1, SystemModule = 2 }
     public enum RobApiHResult { ObjectNotFound = 1, InvalidArgument, RapidSymbolNotFound, AccInAuto, BreakpointsAreNotSupported }
-    public enum RobSymbolSearchMethod { Block = 0, Regex, SpecifiedSymbolOnly }
+    public enum RobSymbolSearchMethod { Regex = 1, SpecifiedSymbolOnly }
     public enum RobControllerState { Ready = 0, Error }
     public enum RobControllerOperatingMode { Manual = 0, Auto }
     public enum RobControllerExecutionState { Stopped = 0, Running }

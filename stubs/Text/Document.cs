@@ -75,7 +75,7 @@ namespace ActiproSoftware.Text.Implementation
 
         public ITextChange CreateTextChange(TextChangeTypes type, TextChangeOptions options)
         {
-            return new TextChange(this, _current, options == null ? null : options.CustomData);
+            return new TextChange(this, _current);
         }
 
         // Recorded in the history as one replacement between the common prefix and suffix.
@@ -190,14 +190,11 @@ namespace ActiproSoftware.Text.Implementation
         private readonly TextSnapshot _snapshot;
         private readonly List<Tuple<int, int, string>> _replacements = new List<Tuple<int, int, string>>();
 
-        public TextChange(CodeDocument document, TextSnapshot snapshot, object customData)
+        public TextChange(CodeDocument document, TextSnapshot snapshot)
         {
             _document = document;
             _snapshot = snapshot;
-            CustomData = customData;
         }
-
-        public object CustomData { get; }
 
         public void ReplaceText(int offset, int length, string text)
         {

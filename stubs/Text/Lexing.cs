@@ -39,11 +39,6 @@ namespace ActiproSoftware.Text.Lexing
         public string Text { get; set; }
         public TextPosition StartPosition { get; set; }
         public TextPosition EndPosition { get; set; }
-
-        public override string ToString()
-        {
-            return Id + "[" + StartOffset + "," + EndOffset + ")";
-        }
     }
 
     // Runs the lexer over the reader; text the lexer does not match becomes one-character tokens with id 0.
@@ -148,11 +143,9 @@ namespace ActiproSoftware.Text.Lexing.Implementation
     {
         public LexicalStateTokenData(ILexicalState lexicalState, int tokenId)
         {
-            LexicalState = lexicalState;
             TokenId = tokenId;
         }
 
-        public ILexicalState LexicalState { get; }
         public int TokenId { get; }
     }
 
@@ -182,12 +175,7 @@ namespace ActiproSoftware.Text.Lexing.Implementation
     {
         public ProgrammaticLexicalState(int id, string key)
         {
-            Id = id;
-            Key = key;
         }
-
-        public int Id { get; }
-        public string Key { get; }
     }
 }
 

@@ -38,10 +38,7 @@ namespace ActiproSoftware.Text.Tagging.Implementation
     {
         public TokenTagger(ICodeDocument document)
         {
-            Document = document;
         }
-
-        public ICodeDocument Document { get; }
 
         public virtual IClassificationType ClassifyToken(IToken token)
         {

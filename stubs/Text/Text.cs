@@ -158,7 +158,6 @@ namespace ActiproSoftware.Text
     // A set of replacements in the coordinates of the snapshot it was created on; Apply() makes the new snapshot.
     public interface ITextChange
     {
-        object CustomData { get; }
         void ReplaceText(int offset, int length, string text);
         ITextSnapshot Apply();
     }
@@ -179,11 +178,6 @@ namespace ActiproSoftware.Text.Implementation
         }
 
         public string Key { get; }
-
-        public override string ToString()
-        {
-            return Key;
-        }
     }
 
     public class StringTextBufferReader : ITextBufferReader
