@@ -140,23 +140,22 @@ namespace ActiproSoftware.Text.Parsing.Implementation
         private readonly object _sync = new object();
         private Task _last = Task.CompletedTask;
 
-        // Requests run one at a time, in the order they were queued.
         public void QueueRequest(IParseRequest request)
         {
             lock (_sync)
                 _last = _last.ContinueWith(_ =>
-            {
-                try
                 {
-                    IParseData result = request.Parser.Parse(request);
-                    if (request.Target != null)
-                        request.Target.NotifyParseComplete(request, result);
-                }
-                catch (Exception ex)
-                {
-                    Trace.TraceError("Parse request {0} failed: {1}", request.ParseHashKey, ex);
-                }
-            }, TaskScheduler.Default);
+                    try
+                    {
+                        IParseData result = request.Parser.Parse(request);
+                        if (request.Target != null)
+                            request.Target.NotifyParseComplete(request, result);
+                    }
+                    catch (Exception ex)
+                    {
+                        Trace.TraceError("Parse request {0} failed: {1}", request.ParseHashKey, ex);
+                    }
+                }, TaskScheduler.Default);
         }
     }
 }
