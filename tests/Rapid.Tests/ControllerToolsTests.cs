@@ -5,6 +5,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Xml.Linq;
 using ActiproSoftware.Text;
+using ActiproSoftware.Text.Implementation;
 using RobotStudio.Services.Rapid;
 using RobotStudio.Services.Rapid.Language;
 using RobotStudio.Services.RobApi;
@@ -24,6 +25,34 @@ namespace Rapid.Tests
         {
             return conn.Rapid.GetModuleText("/RAPID/T_ROB1/" + module);
         }
+
+        #region Job 7: instruction rules from the controller's configuration
+        [Fact]
+        public async Task ControllerRules_InstructionTextFromTheMmcConfiguration()
+        {
+            using var conn = ControllerFixture.Connect();
+            conn.AddTask("T_ROB1", true, true, "main");
+            conn.AddProc("/RAPID/Go");
+            conn.AddAt("/RAPID/Go/Dist", new RobSymbolParameter { DataType = "num", Required = true, ParameterNum = 1 });
+            conn.AddAt("/RAPID/Go/Speed", new RobSymbolParameter { DataType = "num", Required = true, ParameterNum = 2 });
+            conn.AddAt("/RAPID/Go/Tool", new RobSymbolParameter { DataType = "num", ParameterNum = 3 });
+            void Mmc(string type, string name, params string[] kv) =>
+                conn.AddCfgInstance("MMC", type, name, Enumerable.Range(0, kv.Length / 2).ToDictionary(i => kv[2 * i], i => kv[2 * i + 1]));
+            Mmc("MMC_REAL_ROUTINE", "Go", "default_struct", "0,0,0");
+            Mmc("MMC_REAL_PARAM", "Go_Speed", "def_name", "vFast", "name_rule", "DEF");
+            Mmc("MMC_REAL_PARAM", "common_Tool", "def_name", "t1", "name_rule", "DEF");
+            // Go takes the common Tool rule, and its third parameter is written though optional.
+            Mmc("MMC_COMMON_PARAM", "Go_Tool", "common_space_name", "common_Tool");
+            Mmc("MMC_INSTR_WITH_WOBJ", "Go", "param_nr", "3");
+            // Create reads the palette heads too (a missing type throws); this one has no entries.
+            Mmc("MMC_PALETTE_HEAD", "Head", "name", "Motion", "type", "MMC_MOTION");
+
+            var ctx = ControllerSymbolManager.GetTaskContext(conn, "T_ROB1");
+            for (int i = 0; i < 100 && ctx.RapidRules == null; i++)
+                await Task.Delay(20);
+            Assert.Equal("Go <ARG>,vFast\\Tool:=t1", ctx.RapidRules.GetInstructionText("Go", ctx, new TextSnapshotOffset(new CodeDocument().CurrentSnapshot, 0)));
+        }
+        #endregion
 
         #region Job 15: module tools
         [Fact]
