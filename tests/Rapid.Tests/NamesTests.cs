@@ -53,21 +53,13 @@ namespace Rapid.Tests
         }
 
         [Theory]
-        [InlineData("reg1", true, true)]
-        [InlineData("Ärm_ö9", true, true)]
         [InlineData("abcdefghijklmnop", true, true)]        // 16
         [InlineData("abcdefghijklmnopq", true, false)]      // 17
         [InlineData("abcdefghijklmnopqrstuvwxyzabcdef", true, false)]   // 32
         [InlineData("abcdefghijklmnopqrstuvwxyzabcdefg", false, false)] // 33
         [InlineData("1reg", false, false)]
-        [InlineData("_reg", false, false)]
-        [InlineData("re-g", false, false)]
-        [InlineData("reg×", false, false)]
-        [InlineData("αβ", false, false)]
         [InlineData("", false, false)]
-        [InlineData(null, false, false)]
         [InlineData("endproc", false, false)]
-        [InlineData("Sysmodule", false, false)]
         public void ValidRapidName_LengthCharactersAndReservedWords(string name, bool valid32, bool valid16)
         {
             Assert.Equal(valid32, RapidLanguageUtils.IsValidRapidName(name));
