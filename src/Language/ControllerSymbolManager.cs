@@ -100,10 +100,14 @@ namespace RobotStudio.Services.Rapid.Language
         // Hidden symbols fetched on demand belong to the old connection, so they are cleared
         // along with the cache, before anything is reloaded. Every change the manager makes to a
         // context's table reads and replaces the whole table, so it is made under the context's
-        // lock, and no change made at the same time is lost.
-        _hiddenSymbols.Clear();
+        // lock, and no change made at the same time is lost. The cache is cleared under the same
+        // lock, so a lookup still running cannot leave a name cached but missing from the table.
         foreach (var ctx in _taskContexts.Values)
-          lock (ctx) ctx.SymbolTable = ctx.SymbolTable.ClearHiddenSymbols();
+          lock (ctx)
+          {
+            _hiddenSymbols.Clear();
+            ctx.SymbolTable = ctx.SymbolTable.ClearHiddenSymbols();
+          }
 
         // Update task contexts
         IEnumerable<string> taskNames = await _conn.GetCached().Information.GetTaskNamesAsync();
@@ -679,9 +683,12 @@ namespace RobotStudio.Services.Rapid.Language
               continue;
             }
 
-            // Names that are already cached, are not valid RAPID names, or are shorter than 2
-            // characters are recorded as not found without a query.
-            if (_hiddenSymbols.ContainsKey(name) || !RapidLanguageUtils.IsValidRapidName(name) || name.Length < 2)
+            // Names that are already cached are skipped. Caching them again could undo a reconnect's
+            // clear and leave them cached but missing from the table. Names that are not valid RAPID
+            // names, or are shorter than 2 characters, are recorded as not found without a query.
+            if (_hiddenSymbols.ContainsKey(name))
+              continue;
+            if (!RapidLanguageUtils.IsValidRapidName(name) || name.Length < 2)
             {
               _hiddenSymbols.GetOrAdd(name, (RapidSymbol)null);
               continue;
