@@ -33,7 +33,7 @@ namespace RobotStudio.Services.Rapid
 			: base(sourceContext.SymbolTable, sourceContext.TaskUrl)
 		{
 			_sourceContext = sourceContext;
-			// This keeps the source context holding this one for as long as the source lives.
+			// This keeps the source context holding this one until it is dropped from the store.
 			_sourceContext.SymbolTableChanged += _sourceContext_SymbolTableChanged;
 		}
 		#endregion
@@ -51,6 +51,7 @@ namespace RobotStudio.Services.Rapid
 			if (remove != null)
 			{
 				_storedTaskContext.Remove(remove);
+				_sourceContext.SymbolTableChanged -= _sourceContext_SymbolTableChanged;
 			}
 		}
 		#endregion

@@ -107,11 +107,11 @@ namespace RobotStudio.Services.Rapid {
             // Registered before Start so a Stopped notification arriving during start-up is not
             // missed.
             _stopTcs.Add(tcs);
-            await Start(executionMode, readyTasks);
             // Completes only when OnExecStateChanged sees the controller reach Stopped; a stop
             // that happens before Start returns still completes this, since the source is
-            // registered first.
-            await tcs.Task;
+            // registered first. A cancelled start is not waited for.
+            if (await Start(executionMode, readyTasks))
+                await tcs.Task;
             _stopTcs.Remove(tcs);
         }
 
@@ -138,7 +138,10 @@ namespace RobotStudio.Services.Rapid {
 
         public static event Func<RobControllerConnection, Task<CancelEventArgs>> StartingExecution;
 
-        public async Task Start(RobExecutionMode executionMode, IEnumerable<string> readyTasks) {
+        /// <summary>
+        /// Returns false when a StartingExecution handler cancelled the start.
+        /// </summary>
+        public async Task<bool> Start(RobExecutionMode executionMode, IEnumerable<string> readyTasks) {
             var cancel = new CancelEventArgs(false);
             // A handler that throws is treated as not cancelling, so start goes ahead.
             try {
@@ -149,7 +152,7 @@ namespace RobotStudio.Services.Rapid {
                 }
             } catch { }
             if (cancel.Cancel) {
-                return;
+                return false;
             }
 
             // Pointer moves and start run under Rapid mastership so both act on the same held
@@ -201,6 +204,7 @@ namespace RobotStudio.Services.Rapid {
                     } 
                 }
             });
+            return true;
         }
 
         public Task Stop(bool allSelectedTasks) {

@@ -322,6 +322,10 @@ namespace RobotStudio.Services.Rapid
             var range = this.GetRange(element, true);
             if (range.IsZeroLength)
             {
+                // An element inserted earlier in this transaction is skipped like a placeholder.
+                TextEditNode inserted;
+                if (_insertedElements.TryGetValue(element, out inserted))
+                    _tempNodes.Add(inserted);
                 return;
             }
 

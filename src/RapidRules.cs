@@ -197,7 +197,7 @@ namespace RobotStudio.Services.Rapid
                 RapidRulesInstruction instruction; 
                 _instructions.TryGetValue(names[0], out instruction);
 
-                if (instruction!=null )
+                if (instruction!=null && names.Length>1)
                 {
                  
                     var param = paramInst["common_space_name"];
@@ -314,7 +314,7 @@ namespace RobotStudio.Services.Rapid
 
             var sb = new StringBuilder(routine.Name);
 
-            if (instruction!= null)
+            if (instruction!= null && instruction.ParameterStructure != null)
             {
                 for (int i = 0; i < instruction.ParameterStructure.Length; i++)
                 {

@@ -57,23 +57,29 @@ namespace RobotStudio.Services.Rapid
             if (attr.HasFlag(RobModuleAttributes.UserModule)) return;
             var ctx = Language.ControllerSymbolManager.GetTaskContext(_conn, _taskName);
             var doc = await ctx.OpenDocumentFromController(moduleName);
-            var parseData = await doc.WaitForCurrentParseData();
-            // System modules keep the .sys extension and the rest get .mod, so the text file can
-            // be told apart on disk.
-            var ext = attr.HasFlag(RobModuleAttributes.SystemModule) ? ".sys" : ".mod";
-            System.IO.File.WriteAllText(System.IO.Path.Combine(_targetDir, moduleName + ext), doc.CurrentSnapshot.GetText(LineTerminator.CarriageReturnNewline));
-            // The text file is written even when parsing gave no tree or model; each XML file is
-            // written only when its part exists.
-            if (parseData?.Ast != null)
+            try
             {
-                System.IO.File.WriteAllText(System.IO.Path.Combine(_targetDir, moduleName + ".ast.xml"), parseData.Ast.ToXml().ToString(SaveOptions.None));
+                var parseData = await doc.WaitForCurrentParseData();
+                // System modules keep the .sys extension and the rest get .mod, so the text file can
+                // be told apart on disk.
+                var ext = attr.HasFlag(RobModuleAttributes.SystemModule) ? ".sys" : ".mod";
+                System.IO.File.WriteAllText(System.IO.Path.Combine(_targetDir, moduleName + ext), doc.CurrentSnapshot.GetText(LineTerminator.CarriageReturnNewline));
+                // The text file is written even when parsing gave no tree or model; each XML file is
+                // written only when its part exists.
+                if (parseData?.Ast != null)
+                {
+                    System.IO.File.WriteAllText(System.IO.Path.Combine(_targetDir, moduleName + ".ast.xml"), parseData.Ast.ToXml().ToString(SaveOptions.None));
+                }
+                if (parseData?.DomDocument != null)
+                {
+                    System.IO.File.WriteAllText(System.IO.Path.Combine(_targetDir, moduleName + ".dom.xml"), parseData.DomDocument.Module.ToXml().ToString(SaveOptions.None));
+                }
             }
-            if (parseData?.DomDocument != null)
+            finally
             {
-                System.IO.File.WriteAllText(System.IO.Path.Combine(_targetDir, moduleName + ".dom.xml"), parseData.DomDocument.Module.ToXml().ToString(SaveOptions.None));
+                // The document is released even when a step above throws.
+                ctx.ReleaseDocument(doc);
             }
-            // Release is not reached if any step above throws.
-            ctx.ReleaseDocument(doc);
         }
     }
 }

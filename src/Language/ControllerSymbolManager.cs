@@ -567,7 +567,7 @@ namespace RobotStudio.Services.Rapid.Language
           RobSymbolRecord record = (RobSymbolRecord)robSym;
           RapidSymbolRecordType symRec = new RapidSymbolRecordType()
           {
-            ScopeUrl = record.Local ? parentUrl : parentParentUrl,
+            ScopeUrl = record.Local && !isTaskObject ? parentUrl : parentParentUrl,
             Local = record.Local && !isTaskObject,
             ValueType = record.ValueType
           };

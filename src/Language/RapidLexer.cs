@@ -326,9 +326,15 @@ namespace RobotStudio.Services.Rapid.Language
 			while (!reader.IsAtEnd)
 			{
 				char ch = reader.Read();
-				if (ch == '"' || ch == '\n')
+				if (ch == '\n')
 				{
-					// A terminator followed by another '"' is not the end: that quote is consumed
+					// An unclosed string ends before the line break.
+					reader.ReadReverse();
+					break;
+				}
+				if (ch == '"')
+				{
+					// A quote followed by another '"' is not the end: that quote is consumed
 					// and the scan goes on.
 					if (reader.Peek() != '"')
 						break;

@@ -110,6 +110,8 @@ namespace RobotStudio.Services.Rapid.Language
             var request = new ParseRequest(key, reader, parser, parseTarget);
             if (AmbientParseRequestDispatcherProvider.Dispatcher != null)
                 AmbientParseRequestDispatcherProvider.Dispatcher.QueueRequest(request);
+            else
+                parseTarget.NotifyParseComplete(request, parser.Parse(request));
 
             return parseTarget.CompletionTask;
         }

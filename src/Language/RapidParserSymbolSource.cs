@@ -198,12 +198,12 @@ namespace RobotStudio.Services.Rapid.Language
               paramSym.NumDimensions = paramList.Children[3].Children.Count;
               if (paramList.Children[0].HasChildren)
               {
-                // A VAR parameter is stored with the In transfer mode, the same as having no mode.
+                // Each mode keeps its own transfer mode; a parameter without one is stored as In.
                 // Any other mode text leaves TransferMode at its default.
                 switch (paramList.Children[0].Children[0].Value.ToUpperInvariant())
                 {
                   case "VAR":
-                    paramSym.TransferMode = RobotStudio.Services.RobApi.RobSymbolTransferMode.In;
+                    paramSym.TransferMode = RobotStudio.Services.RobApi.RobSymbolTransferMode.Var;
                     break;
                   case "PERS":
                     paramSym.TransferMode = RobotStudio.Services.RobApi.RobSymbolTransferMode.Pers;
@@ -240,7 +240,7 @@ namespace RobotStudio.Services.Rapid.Language
                     switch (paramDeclNode.Children[0].Children[0].Value.ToUpperInvariant())
                     {
                       case "VAR":
-                        paramSym.TransferMode = RobotStudio.Services.RobApi.RobSymbolTransferMode.In;
+                        paramSym.TransferMode = RobotStudio.Services.RobApi.RobSymbolTransferMode.Var;
                         break;
                       case "PERS":
                         paramSym.TransferMode = RobotStudio.Services.RobApi.RobSymbolTransferMode.Pers;

@@ -28,7 +28,7 @@ namespace RobotStudio.Services.RobApi
     }
 
     [Flags]
-    public enum RobSymbolTransferMode { In = 1, InOut = 2, Pers = 4 }
+    public enum RobSymbolTransferMode { In = 1, InOut = 2, Pers = 4, Var = 8 }
     public enum RobSymbolValueType { Value = 0, Hardware }
     public enum RobSymbolStorage { }
     [Flags]

@@ -36,6 +36,8 @@ namespace Rapid.Tests
             conn.AddAt("/RAPID/Go/Dist", new RobSymbolParameter { DataType = "num", Required = true, ParameterNum = 1 });
             conn.AddAt("/RAPID/Go/Speed", new RobSymbolParameter { DataType = "num", Required = true, ParameterNum = 2 });
             conn.AddAt("/RAPID/Go/Tool", new RobSymbolParameter { DataType = "num", ParameterNum = 3 });
+            conn.AddProc("/RAPID/common");
+            conn.AddAt("/RAPID/common/X", new RobSymbolParameter { DataType = "num", Required = true, ParameterNum = 1 });
             void Mmc(string type, string name, params string[] kv) =>
                 conn.AddCfgInstance("MMC", type, name, Enumerable.Range(0, kv.Length / 2).ToDictionary(i => kv[2 * i], i => kv[2 * i + 1]));
             Mmc("MMC_REAL_ROUTINE", "Go", "default_struct", "0,0,0");
@@ -50,7 +52,10 @@ namespace Rapid.Tests
             var ctx = ControllerSymbolManager.GetTaskContext(conn, "T_ROB1");
             for (int i = 0; i < 100 && ctx.RapidRules == null; i++)
                 await Task.Delay(20);
-            Assert.Equal("Go <ARG>,vFast\\Tool:=t1", ctx.RapidRules.GetInstructionText("Go", ctx, new TextSnapshotOffset(new CodeDocument().CurrentSnapshot, 0)));
+            var offset = new TextSnapshotOffset(new CodeDocument().CurrentSnapshot, 0);
+            Assert.Equal("Go <ARG>,vFast\\Tool:=t1", ctx.RapidRules.GetInstructionText("Go", ctx, offset));
+            // The built-in "common" entry has no parameter structure, so its routine gets the plain text.
+            Assert.Equal("common <ARG>", ctx.RapidRules.GetInstructionText("common", ctx, offset));
         }
         #endregion
 
@@ -141,6 +146,11 @@ namespace Rapid.Tests
 
             iso.ReleaseDocument(doc);
             Assert.NotSame(iso, IsolatedRapidTaskContext.GetRapidTaskContext(conn, source, "Edit.mod"));
+            // The dropped context no longer follows the source.
+            var dropped = iso.SymbolTable;
+            TestHost.Open(source, "Extra2", "MODULE Extra2\nPROC Later2()\nENDPROC\nENDMODULE\n", out _);
+            Assert.True(await other.WaitForSymbol(new RapidUrl("/RAPID/T_ROB1/Extra2/Later2")));
+            Assert.Same(dropped, iso.SymbolTable);
         }
 
         [Theory]

@@ -76,9 +76,11 @@ namespace Rapid.Tests
             RapidDebugger.StartingExecution += cancel;
             try
             {
-                await dbg.Start(RobExecutionMode.Continuous, new[] { "T_ROB1" });
+                Assert.False(await dbg.Start(RobExecutionMode.Continuous, new[] { "T_ROB1" }));
                 Assert.Null(conn.Rapid.LastStart);
                 Assert.Null(TaskOf(conn, "T_ROB1").ProgramPointer);
+                Task run = dbg.RunUntilStopped(RobExecutionMode.Continuous, new[] { "T_ROB1" });
+                Assert.Same(run, await Task.WhenAny(run, Task.Delay(5000)));
             }
             finally
             {

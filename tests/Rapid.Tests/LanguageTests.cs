@@ -106,6 +106,18 @@ namespace Rapid.Tests
             IAstNode list = Statements(pd);
             Assert.Equal(") junk;".Length, list.Children[0].Length);
             Assert.Equal("x := 2;".Length, list.Children[1].Length);
+
+            // Without a dispatcher the text is parsed at once.
+            var dispatcher = AmbientParseRequestDispatcherProvider.Dispatcher;
+            AmbientParseRequestDispatcherProvider.Dispatcher = null;
+            try
+            {
+                Assert.True(RapidParser.ParseModuleText("MODULE M\nENDMODULE").IsCompleted);
+            }
+            finally
+            {
+                AmbientParseRequestDispatcherProvider.Dispatcher = dispatcher;
+            }
         }
 
         // Expression shapes: precedence, left association, NOT as Unary, no node for parentheses or a lone operand.
@@ -222,7 +234,7 @@ namespace Rapid.Tests
                 "Parameter ~/p/c @~/p L11 #2 opt In string dims0",
                 "Parameter ~/p/d @~/p L11 #3 opt In switch dims0",
                 "Parameter ~/p/e @~/p L11 #4 req InOut num dims1",
-                "Parameter ~/p/v @~/p L11 #5 req In num dims0",
+                "Parameter ~/p/v @~/p L11 #5 req Var num dims0",
                 "DataDeclaration ~/p/loc @~/p L12 Var num dims0",
                 "For ~/p/FOR#1 @~/p L13",
                 "DataDeclaration ~/p/FOR#1/i @~/p/FOR#1 L13 Var num dims0",
