@@ -40,7 +40,7 @@ namespace RobotStudio.Services.Rapid.Language
             for (IToken token = tokens.Read(); token != null; token = tokens.Read())
             {
                 // Whitespace, newline, header and comment tokens can still come through at the end.
-                if (token.Id != 2 && token.Id != 3 && token.Id != 141 && token.Id != 150)
+                if (token.Id != RapidTokenId.Whitespace && token.Id != RapidTokenId.LineTerminator && token.Id != RapidTokenId.Header && token.Id != RapidTokenId.Comment)
                     list.Add(token);
             }
             return new Run(list, state).ParseModule();

@@ -39,64 +39,64 @@ namespace RobotStudio.Services.Rapid.Language
 			// Several keywords deliberately share an id (53 for the module attributes, 72 for TRUE
 			// and FALSE), so the parser sees each group as one token kind; ids are not unique per
 			// word.
-			_keywords.Add("MODULE",    20);
-			_keywords.Add("ENDMODULE", 21);
-			_keywords.Add("FUNC",      22);
-			_keywords.Add("ENDFUNC",   23);
-			_keywords.Add("PROC",      24);
-			_keywords.Add("ENDPROC",   25);
-			_keywords.Add("TRAP",      26);
-			_keywords.Add("ENDTRAP",   27);
-			_keywords.Add("CASE",      28);
-			_keywords.Add("CONNECT",   29);
-			_keywords.Add("DEFAULT",   30);
-			_keywords.Add("DO",        31);
-			_keywords.Add("ELSE",      32);
-			_keywords.Add("ELSEIF",    33);
-			_keywords.Add("ENDIF",     35);
-			_keywords.Add("ENDFOR",    34);
-			_keywords.Add("ENDTEST",   36);
-			_keywords.Add("ENDWHILE",  37);
-			_keywords.Add("EXIT",      38);
-			_keywords.Add("FOR",       39);
-			_keywords.Add("FROM",      40);
-			_keywords.Add("IF",        41);
-			_keywords.Add("RETRY",     42);
-			_keywords.Add("STEP",      43);
-			_keywords.Add("TEST",      44);
-			_keywords.Add("THEN",      45);
-			_keywords.Add("TO",        46);
-			_keywords.Add("TRYNEXT",   47);
-			_keywords.Add("WHILE",     48);
-			_keywords.Add("WITH",      49);
-			_keywords.Add("GOTO",      50);
-			_keywords.Add("RETURN",    51);
-			_keywords.Add("RAISE",     52);
-			_keywords.Add("ALIAS",     54);
-			_keywords.Add("RECORD",    55);
-			_keywords.Add("ENDRECORD", 56);
-			_keywords.Add("LOCAL",     57);
-			_keywords.Add("TASK",      58);
-			_keywords.Add("PERS",      59);
-			_keywords.Add("VAR",       60);
-			_keywords.Add("CONST",     61);
-			_keywords.Add("BACKWARD",  62);
-			_keywords.Add("ERROR",     63);
-			_keywords.Add("INOUT",     64);
-			_keywords.Add("UNDO",      65);
-			_keywords.Add("NOSTEPIN",  53);
-			_keywords.Add("NOVIEW",    53);
-			_keywords.Add("READONLY",  53);
-			_keywords.Add("SYSMODULE", 53);
-			_keywords.Add("VIEWONLY",  53);
-			_keywords.Add("DIV", 66);
-			_keywords.Add("MOD", 67);
-			_keywords.Add("AND", 68);
-			_keywords.Add("OR",  70);
-			_keywords.Add("XOR", 69);
-			_keywords.Add("NOT", 71);
-			_keywords.Add("TRUE",  72);
-			_keywords.Add("FALSE", 72);
+			_keywords.Add("MODULE",    RapidTokenId.KeywordModuleStart);
+			_keywords.Add("ENDMODULE", RapidTokenId.KeywordModuleEnd);
+			_keywords.Add("FUNC",      RapidTokenId.KeywordFunctionStart);
+			_keywords.Add("ENDFUNC",   RapidTokenId.KeywordFunctionEnd);
+			_keywords.Add("PROC",      RapidTokenId.KeywordProcedureStart);
+			_keywords.Add("ENDPROC",   RapidTokenId.KeywordProcedureEnd);
+			_keywords.Add("TRAP",      RapidTokenId.KeywordTrapStart);
+			_keywords.Add("ENDTRAP",   RapidTokenId.KeywordTrapEnd);
+			_keywords.Add("CASE",      RapidTokenId.KeywordCase);
+			_keywords.Add("CONNECT",   RapidTokenId.KeywordConnect);
+			_keywords.Add("DEFAULT",   RapidTokenId.KeywordDefault);
+			_keywords.Add("DO",        RapidTokenId.KeywordDo);
+			_keywords.Add("ELSE",      RapidTokenId.KeywordElse);
+			_keywords.Add("ELSEIF",    RapidTokenId.KeywordElseIf);
+			_keywords.Add("ENDIF",     RapidTokenId.KeywordEndIf);
+			_keywords.Add("ENDFOR",    RapidTokenId.KeywordEndFor);
+			_keywords.Add("ENDTEST",   RapidTokenId.KeywordEndTest);
+			_keywords.Add("ENDWHILE",  RapidTokenId.KeywordEndWhile);
+			_keywords.Add("EXIT",      RapidTokenId.KeywordExit);
+			_keywords.Add("FOR",       RapidTokenId.KeywordFor);
+			_keywords.Add("FROM",      RapidTokenId.KeywordFrom);
+			_keywords.Add("IF",        RapidTokenId.KeywordIf);
+			_keywords.Add("RETRY",     RapidTokenId.KeywordRetry);
+			_keywords.Add("STEP",      RapidTokenId.KeywordStep);
+			_keywords.Add("TEST",      RapidTokenId.KeywordTest);
+			_keywords.Add("THEN",      RapidTokenId.KeywordThen);
+			_keywords.Add("TO",        RapidTokenId.KeywordTo);
+			_keywords.Add("TRYNEXT",   RapidTokenId.KeywordTryNext);
+			_keywords.Add("WHILE",     RapidTokenId.KeywordWhile);
+			_keywords.Add("WITH",      RapidTokenId.KeywordWith);
+			_keywords.Add("GOTO",      RapidTokenId.KeywordGoto);
+			_keywords.Add("RETURN",    RapidTokenId.KeywordReturn);
+			_keywords.Add("RAISE",     RapidTokenId.KeywordRaise);
+			_keywords.Add("ALIAS",     RapidTokenId.KeywordAlias);
+			_keywords.Add("RECORD",    RapidTokenId.KeywordRecordStart);
+			_keywords.Add("ENDRECORD", RapidTokenId.KeywordRecordEnd);
+			_keywords.Add("LOCAL",     RapidTokenId.KeywordLocal);
+			_keywords.Add("TASK",      RapidTokenId.KeywordTask);
+			_keywords.Add("PERS",      RapidTokenId.KeywordPers);
+			_keywords.Add("VAR",       RapidTokenId.KeywordVar);
+			_keywords.Add("CONST",     RapidTokenId.KeywordConst);
+			_keywords.Add("BACKWARD",  RapidTokenId.KeywordBackward);
+			_keywords.Add("ERROR",     RapidTokenId.KeywordError);
+			_keywords.Add("INOUT",     RapidTokenId.KeywordInOut);
+			_keywords.Add("UNDO",      RapidTokenId.KeywordUndo);
+			_keywords.Add("NOSTEPIN",  RapidTokenId.KeywordModuleAttribute);
+			_keywords.Add("NOVIEW",    RapidTokenId.KeywordModuleAttribute);
+			_keywords.Add("READONLY",  RapidTokenId.KeywordModuleAttribute);
+			_keywords.Add("SYSMODULE", RapidTokenId.KeywordModuleAttribute);
+			_keywords.Add("VIEWONLY",  RapidTokenId.KeywordModuleAttribute);
+			_keywords.Add("DIV", RapidTokenId.OperatorDiv);
+			_keywords.Add("MOD", RapidTokenId.OperatorMod);
+			_keywords.Add("AND", RapidTokenId.OperatorAnd);
+			_keywords.Add("OR",  RapidTokenId.OperatorOr);
+			_keywords.Add("XOR", RapidTokenId.OperatorXor);
+			_keywords.Add("NOT", RapidTokenId.OperatorNot);
+			_keywords.Add("TRUE",  RapidTokenId.BoolLiteral);
+			_keywords.Add("FALSE", RapidTokenId.BoolLiteral);
 		}
 		#endregion
 
@@ -106,7 +106,7 @@ namespace RobotStudio.Services.Rapid.Language
 		/// Returns the lexical state transitions.
 		/// </summary>
 		/// <returns>An IEnumerable.</returns>
-		public override System.Collections.Generic.IEnumerable<ILexicalStateTransition> GetAllLexicalStateTransitions()
+		public override IEnumerable<ILexicalStateTransition> GetAllLexicalStateTransitions()
 		{
 			return this._lexicalStates.GetAllLexicalStateTransitions();
 		}
@@ -129,7 +129,7 @@ namespace RobotStudio.Services.Rapid.Language
         /// <returns>A LexerResult.</returns>
         public override MergableLexerResult GetNextToken(ITextBufferReader reader, ILexicalState lexicalState)
         {
-            int nextToken = 0;
+            int nextToken = RapidTokenId.Invalid;
             // A '\r' is consumed and the following character is lexed instead, so a CRLF pair
             // yields a single newline token.
             char ch = reader.Read();
@@ -149,57 +149,57 @@ namespace RobotStudio.Services.Rapid.Language
                 {
                     reader.Read();
                 }
-                nextToken = 2;
+                nextToken = RapidTokenId.Whitespace;
             }
             else
             {
                 switch (ch)
                 {
                     case ',':
-                        nextToken = 9;
+                        nextToken = RapidTokenId.Comma;
                         break;
                     case '(':
-                        nextToken = 13;
+                        nextToken = RapidTokenId.OpenParenthesis;
                         break;
                     case ')':
-                        nextToken = 14;
+                        nextToken = RapidTokenId.CloseParenthesis;
                         break;
                     case '[':
-                        nextToken = 17;
+                        nextToken = RapidTokenId.OpenSquareBrace;
                         break;
                     case ']':
-                        nextToken = 18;
+                        nextToken = RapidTokenId.CloseSquareBrace;
                         break;
                     case ';':
-                        nextToken = 10;
+                        nextToken = RapidTokenId.SemiColon;
                         break;
                     case '\n':
-                        nextToken = 3;
+                        nextToken = RapidTokenId.LineTerminator;
                         break;
                     case ':':
-                        nextToken = 6;
+                        nextToken = RapidTokenId.Colon;
                         // ":=" is folded into one assignment token; a lone ':' keeps id 6.
                         if (reader.Peek() == '=')
                         {
                             reader.Read();
-                            nextToken = 4;
+                            nextToken = RapidTokenId.Assignment;
                         }
                         break;
                     case '{':
-                        nextToken = 15;
+                        nextToken = RapidTokenId.OpenCurlyBrace;
                         break;
                     case '}':
-                        nextToken = 16;
+                        nextToken = RapidTokenId.CloseCurlyBrace;
                         break;
                     case '/':
-                        nextToken = 122;
+                        nextToken = RapidTokenId.OperatorSlash;
                         break;
                     case '!':
                         ParseComment(reader);
-                        nextToken = 150;
+                        nextToken = RapidTokenId.Comment;
                         break;
                     case '=':
-                        nextToken = 124;
+                        nextToken = RapidTokenId.OperatorRelop;
                         break;
                     case '<':
                         // Placeholders such as "<EXP>" are tried first; only when that fails is
@@ -208,24 +208,24 @@ namespace RobotStudio.Services.Rapid.Language
                         {
                             break;
                         }
-                        nextToken = 124;
+                        nextToken = RapidTokenId.OperatorRelop;
                         if (reader.Peek() == '>' || reader.Peek() == '=')
                         {
                             reader.Read();
                         }
                         break;
                     case '>':
-                        nextToken = 124;
+                        nextToken = RapidTokenId.OperatorRelop;
                         if (reader.Peek() == '=')
                         {
                             reader.Read();
                         }
                         break;
                     case '?':
-                        nextToken = 7;
+                        nextToken = RapidTokenId.QuestionMark;
                         break;
                     case '\\':
-                        nextToken = 8;
+                        nextToken = RapidTokenId.BackSlash;
                         break;
                     // The dot is a number only when a digit follows, so ".5" is a number and "a.b"
                     // gives a dot token.
@@ -238,11 +238,11 @@ namespace RobotStudio.Services.Rapid.Language
                         }
                         else
                         {
-                            nextToken = 11;
+                            nextToken = RapidTokenId.Dot;
                             break;
                         }
                     case '|':
-                        nextToken = 12;
+                        nextToken = RapidTokenId.Pipe;
                         break;
                     case '%':
                         // Peek(1) and Peek(2) are checked, not Peek(), so this tests the two
@@ -254,19 +254,19 @@ namespace RobotStudio.Services.Rapid.Language
                         }
                         else
                         {
-                            nextToken = 19;
+                            nextToken = RapidTokenId.LateBinding;
                         }
                         break;
                     case '+':
                     case '-':
-                        nextToken = 121;
+                        nextToken = RapidTokenId.OperatorAddop;
                         break;
                     case '*':
-                        nextToken = 123;
+                        nextToken = RapidTokenId.Asterisk;
                         break;
                     case '"':
                         ParseString(reader);
-                        nextToken = 160;
+                        nextToken = RapidTokenId.StringLiteral;
                         break;
                     // Characters with no rule leave nextToken at 0, which produces NoMatch below.
                     default:
@@ -280,7 +280,7 @@ namespace RobotStudio.Services.Rapid.Language
             }
             // Id 0 means nothing was recognised; the character read is pushed back so the
             // framework can deal with it.
-            if (nextToken != 0)
+            if (nextToken != RapidTokenId.Invalid)
                 return new MergableLexerResult(MatchType.ExactMatch, new LexicalStateTokenData(lexicalState, nextToken));
             else
             {
@@ -312,7 +312,7 @@ namespace RobotStudio.Services.Rapid.Language
 			reader.Read();
 			reader.Read();
 			reader.Read();
-            return 141;
+            return RapidTokenId.Header;
         }
         #endregion
 
@@ -353,7 +353,7 @@ namespace RobotStudio.Services.Rapid.Language
 		/// <returns>If parsing was succesfull</returns>
 		private bool TryParsePlaceHolder(ITextBufferReader reader, out int tokenId)
 		{
-			tokenId = 0;
+			tokenId = RapidTokenId.Invalid;
             const int checkLen = 4;
 
             // If '>' sits three positions ahead, only a two-letter body fits, and "ID" is the only
@@ -362,7 +362,7 @@ namespace RobotStudio.Services.Rapid.Language
             {
                 if (reader.Peek(1) == 'I' && reader.Peek(2) == 'D') // Must be "<ID>"
                 {
-                    tokenId = 108;
+                    tokenId = RapidTokenId.PlaceholderId;
                     reader.ReadThrough('>');
                     return true;
                 }
@@ -380,40 +380,40 @@ namespace RobotStudio.Services.Rapid.Language
 			switch (reader.GetSubstring(reader.Offset, checkLen - 1).ToUpperInvariant())
 			{
                 case "ALT":
-                    tokenId = 101;
+                    tokenId = RapidTokenId.PlaceholderAlt;
                     break;
                 case "ARG":
-					tokenId = 102;
+					tokenId = RapidTokenId.PlaceholderArg;
 					break;
 				case "CSE":
-					tokenId = 103;
+					tokenId = RapidTokenId.PlaceholderCse;
 					break;
 				case "DDN":
-					tokenId = 104;
+					tokenId = RapidTokenId.PlaceholderDdn;
 					break;
                 case "DIM":
-                    tokenId = 105;
+                    tokenId = RapidTokenId.PlaceholderDim;
                     break;
 				case "EIT":
-					tokenId = 106;
+					tokenId = RapidTokenId.PlaceholderEit;
 					break;
 				case "EXP":
-					tokenId = 107;
+					tokenId = RapidTokenId.PlaceholderExp;
 					break;
 				case "PAR":
-					tokenId = 109;
+					tokenId = RapidTokenId.PlaceholderPar;
 					break;
 				case "RDN":
-					tokenId = 110;
+					tokenId = RapidTokenId.PlaceholderRdn;
 					break;
 				case "SMT":
-					tokenId = 111;
+					tokenId = RapidTokenId.PlaceholderSmt;
 					break;
 				case "TDN":
-					tokenId = 112;
+					tokenId = RapidTokenId.PlaceholderTdn;
 					break;
 				case "VAR":
-					tokenId = 113;
+					tokenId = RapidTokenId.PlaceholderVar;
 					break;
 				default:
 					return false;
@@ -445,7 +445,7 @@ namespace RobotStudio.Services.Rapid.Language
 					{
 						reader.Read();
 					}
-					return 1;
+					return RapidTokenId.NumLiteral;
 				}
 				else if (next == 'b' || next == 'B')
 				{
@@ -454,7 +454,7 @@ namespace RobotStudio.Services.Rapid.Language
 					{
 						reader.Read();
 					}
-					return 1;
+					return RapidTokenId.NumLiteral;
 				}
 				else if (next == 'o' || next == 'O')
 				{	
@@ -463,7 +463,7 @@ namespace RobotStudio.Services.Rapid.Language
 					{
 						reader.Read();
 					}
-					return 1;
+					return RapidTokenId.NumLiteral;
 				}
 			}
 
@@ -483,7 +483,7 @@ namespace RobotStudio.Services.Rapid.Language
 					}
 				}
 			}
-			return 1;
+			return RapidTokenId.NumLiteral;
         }
 		#endregion
         
@@ -588,25 +588,25 @@ namespace RobotStudio.Services.Rapid.Language
 				word = word.ToUpperInvariant();
 				// Any word that is not a keyword is given the identifier id 130.
 				if (!_keywords.TryGetValue(word, out id))
-                    return 130;
+                    return RapidTokenId.Identifier;
 
                 return id;
 			}
 			else // variable
             {
-                return 130;
+                return RapidTokenId.Identifier;
             }
 		}
 		#endregion
 
-        #region IsVariableChar
+        #region IsRapidIdentifierChar
         /// <summary>
         /// Indicates whether the character can be part of an identifier.
         /// </summary>
-        /// <param name="ch2">The char to test.</param>
-		private bool IsRapidIdentifierChar(char ch2)
+        /// <param name="c">The char to test.</param>
+		private bool IsRapidIdentifierChar(char c)
 		{
-			return (char.IsLetterOrDigit(ch2) || ch2 == '_');
+			return (char.IsLetterOrDigit(c) || c == '_');
         }
 		#endregion
 	}

@@ -182,10 +182,10 @@ namespace RobotStudio.Services.Rapid.Language
             // it is one of these.
             for (token = base.GetNextToken(); (!IsAtEnd); token = base.GetNextToken())
             {
-                if (token.Id == 2 ||
-                    token.Id == 3 ||
-                    token.Id == 141 ||
-                    token.Id == 150)
+                if (token.Id == RapidTokenId.Whitespace ||
+                    token.Id == RapidTokenId.LineTerminator ||
+                    token.Id == RapidTokenId.Header ||
+                    token.Id == RapidTokenId.Comment)
                 {
                     continue;
                 }
