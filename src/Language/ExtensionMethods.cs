@@ -22,9 +22,9 @@ namespace RobotStudio.Services.Rapid.Language
         /// <summary>
         /// The task context the document belongs to, or null when it is not (or no longer) in one.
         /// </summary>
-        public static global::RobotStudio.Services.Rapid.RapidTaskContext RapidTaskContext(this ITextDocument doc)
+        public static RapidTaskContext RapidTaskContext(this ITextDocument doc)
         {
-            return doc.Properties[TaskContextKey] as global::RobotStudio.Services.Rapid.RapidTaskContext;
+            return doc.Properties[TaskContextKey] as RapidTaskContext;
         }
 
         public static string GetDocumentId(this ICodeDocument doc)

@@ -43,21 +43,17 @@ namespace RobotStudio.Services.Rapid.Language
             if (_reservedWords.Contains(name)) return false;
 
             var regexToUse = allowLongIdentifiers ? _regexRAPIDSymbol32 : _regexRAPIDSymbol16;
-            Match match = regexToUse.Match(name);
-
-            return match.Success;
+            return regexToUse.Match(name).Success;
         }
 
         public static bool IsValidRapidCharacter(char character)
         {
-            Match match = _regexRAPIDSymbolAllChars.Match(character.ToString());
-            return match.Success;
+            return _regexRAPIDSymbolAllChars.Match(character.ToString()).Success;
         }
         public static bool IsValidRapidCharacter(string characterStr)
         {
             // A multi-character string passes if it contains at least one allowed character.
-            Match match = _regexRAPIDSymbolAllChars.Match(characterStr);
-            return match.Success;
+            return _regexRAPIDSymbolAllChars.Match(characterStr).Success;
         }
 
         /// <summary>

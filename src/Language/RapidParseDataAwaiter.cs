@@ -11,9 +11,6 @@ namespace RobotStudio.Services.Rapid.Language
     /// </summary>
     internal class RapidParseDataAwaiter
     {
-        /// <summary>
-        /// Polls the document until parse data for the current snapshot is complete.
-        /// </summary>
         private readonly ICodeDocument _doc;
 
         public RapidParseDataAwaiter(ICodeDocument doc)
@@ -32,6 +29,9 @@ namespace RobotStudio.Services.Rapid.Language
             }
         }
 
+        /// <summary>
+        /// Polls the document until parse data for the current snapshot is complete.
+        /// </summary>
         async Task<RapidParseData> WaitForParseData()
         {
             while (true)

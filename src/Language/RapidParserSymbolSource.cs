@@ -30,7 +30,7 @@ namespace RobotStudio.Services.Rapid.Language
       _document = doc;
       // The identifier length limit comes from the controller connection of the document's task,
       // so it can differ between connections.
-      _maxIdentifierLength = RapidLanguageUtils.GetMaxRapidIdentifierLength(ExtensionMethods.RapidTaskContext(doc).RobControllerConnection);
+      _maxIdentifierLength = RapidLanguageUtils.GetMaxRapidIdentifierLength(doc.RapidTaskContext().RobControllerConnection);
     }
 
     public void Build()
@@ -203,19 +203,19 @@ namespace RobotStudio.Services.Rapid.Language
                 switch (paramList.Children[0].Children[0].Value.ToUpperInvariant())
                 {
                   case "VAR":
-                    paramSym.TransferMode = RobotStudio.Services.RobApi.RobSymbolTransferMode.Var;
+                    paramSym.TransferMode = RobSymbolTransferMode.Var;
                     break;
                   case "PERS":
-                    paramSym.TransferMode = RobotStudio.Services.RobApi.RobSymbolTransferMode.Pers;
+                    paramSym.TransferMode = RobSymbolTransferMode.Pers;
                     break;
                   case "INOUT":
-                    paramSym.TransferMode = RobotStudio.Services.RobApi.RobSymbolTransferMode.InOut;
+                    paramSym.TransferMode = RobSymbolTransferMode.InOut;
                     break;
                   default: break;
                 }
               }
               else
-                paramSym.TransferMode = RobotStudio.Services.RobApi.RobSymbolTransferMode.In;
+                paramSym.TransferMode = RobSymbolTransferMode.In;
               parameters.Add(paramSym);
               this.AddSymbol(paramList, paramList.Children[2], paramSym);
             }
@@ -240,19 +240,19 @@ namespace RobotStudio.Services.Rapid.Language
                     switch (paramDeclNode.Children[0].Children[0].Value.ToUpperInvariant())
                     {
                       case "VAR":
-                        paramSym.TransferMode = RobotStudio.Services.RobApi.RobSymbolTransferMode.Var;
+                        paramSym.TransferMode = RobSymbolTransferMode.Var;
                         break;
                       case "PERS":
-                        paramSym.TransferMode = RobotStudio.Services.RobApi.RobSymbolTransferMode.Pers;
+                        paramSym.TransferMode = RobSymbolTransferMode.Pers;
                         break;
                       case "INOUT":
-                        paramSym.TransferMode = RobotStudio.Services.RobApi.RobSymbolTransferMode.InOut;
+                        paramSym.TransferMode = RobSymbolTransferMode.InOut;
                         break;
                       default: break;
                     }
                   }
                   else
-                    paramSym.TransferMode = RobotStudio.Services.RobApi.RobSymbolTransferMode.In;
+                    paramSym.TransferMode = RobSymbolTransferMode.In;
                   parameters.Add(paramSym);
                   this.AddSymbol(paramDeclNode, paramDeclNode.Children[2], paramSym);
                 }
@@ -385,7 +385,7 @@ namespace RobotStudio.Services.Rapid.Language
       // Placeholder names are never registered and never reported.
       if (sym.Name == "<ID>")
         return;
-      if (_parseData.Symbols.ContainsKey((string)sym.Url))
+      if (_parseData.Symbols.ContainsKey(sym.Url))
       {
         // On a duplicate URL the first symbol stays. The later one is reported and is not added to
         // any map.
@@ -393,9 +393,9 @@ namespace RobotStudio.Services.Rapid.Language
         return;
       }
 
-      sym.ModuleDocumentId = ExtensionMethods.GetDocumentId(_document);
+      sym.ModuleDocumentId = _document.GetDocumentId();
 
-      _parseData.Symbols.Add((string)sym.Url, sym);
+      _parseData.Symbols.Add(sym.Url, sym);
       _parseData.AstNodeToSymbolMap.Add(node, sym);
       // The node is mapped only once when it is the name node too, because adding the same key
       // twice to these maps would throw.
@@ -408,11 +408,11 @@ namespace RobotStudio.Services.Rapid.Language
         sym.SourceLine = _parseData.Snapshot.OffsetToPosition(node.StartOffset.Value).Line;
       }
       _parseData.SymbolToAstNodeMap.Add(sym, node);
-      _parseData.SymbolUrlToAstNameNodeMap.Add((string)sym.Url, nameNode);
+      _parseData.SymbolUrlToAstNameNodeMap.Add(sym.Url, nameNode);
       // An over-long name is still registered. The length error is reported in addition.
       if (sym.Name.Length > _maxIdentifierLength)
       {
-        ReportError(nameNode, RobotStudio.Services.Rapid.Resource.SemanticErrorIdentifierTooLong);
+        ReportError(nameNode, Resource.SemanticErrorIdentifierTooLong);
       }
     }
 

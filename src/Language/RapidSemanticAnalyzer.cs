@@ -129,9 +129,9 @@ namespace RobotStudio.Services.Rapid.Language
         CheckForSymbolDuplicate(tdNode.Children[0], symbol);
         var domTypeDef = new RapidDomRecordTypeDefinition(_domDocument, tdNode, symbol);
         var compsNode = tdNode.ChildNode("Components");
-        foreach (var domCompNode in compsNode.Children)
+        foreach (var compNode in compsNode.Children)
         {
-          var compSym = _pd.FindSymbolFromAstNode<RapidSymbolRecordComponent>(domCompNode);
+          var compSym = _pd.FindSymbolFromAstNode<RapidSymbolRecordComponent>(compNode);
           // One unresolved component drops the whole record definition.
           if (compSym == null)
             return null;
@@ -140,7 +140,7 @@ namespace RobotStudio.Services.Rapid.Language
           if (compType == null)
             return null;
 
-          var domComp = new RapidDomRecordComponent(_domDocument, domCompNode, compSym, compType);
+          var domComp = new RapidDomRecordComponent(_domDocument, compNode, compSym, compType);
           domTypeDef.Components.Add(domComp);
         }
         return domTypeDef;
@@ -201,13 +201,13 @@ namespace RobotStudio.Services.Rapid.Language
         IAstNode paramNode;
         if (_pd.SymbolToAstNodeMap.TryGetValue(param, out paramNode))
         {
-          var numDims = AnalyzeDeclarationDimensions(paramNode);
+          var dims = AnalyzeDeclarationDimensions(paramNode);
 
           var paramType = GetSymbolType(param);
           if (paramType == null)
             continue;
 
-          var domParameter = new RapidDomParameter(_domDocument, paramNode, param, paramType, numDims);
+          var domParameter = new RapidDomParameter(_domDocument, paramNode, param, paramType, dims);
           domRoutine.Parameters.Add(domParameter);
         }
       }
@@ -297,12 +297,12 @@ namespace RobotStudio.Services.Rapid.Language
       var symbolType = symbol.FindDataType(_symTable);
       if (symbolType == null)
       {
-        var manager = _ctx.RobControllerConnection;
+        var connection = _ctx.RobControllerConnection;
         RapidSymbol hiddenSym = null;
-        if (manager != null)
+        if (connection != null)
         {
           // On low-bandwidth connections no controller lookup is queued.
-          if (!manager.LowBandwidthConnection && !ControllerSymbolManager.GetManager(manager).GetCachedHiddenSymbol(symbol.DataType, out hiddenSym))
+          if (!connection.LowBandwidthConnection && !ControllerSymbolManager.GetManager(connection).GetCachedHiddenSymbol(symbol.DataType, out hiddenSym))
           {
             if (!_missingHiddenSymbols.Contains(symbol.DataType))
               _missingHiddenSymbols.Add(symbol.DataType);
@@ -311,15 +311,15 @@ namespace RobotStudio.Services.Rapid.Language
         if (hiddenSym == null)
         {
           // Don't spoil the offline experience
-          if (manager == null || !manager.LowBandwidthConnection)
+          if (connection == null || !connection.LowBandwidthConnection)
             ReportError(ddNode.Children[0], Resource.SemanticErrorTypeNotFound, symbol.DataType);
         }
         return null;
       }
 
-      int[] numDims = AnalyzeDeclarationDimensions(ddNode);
+      int[] dims = AnalyzeDeclarationDimensions(ddNode);
 
-      var domDataDecl = new RapidDomDataDeclaration(_domDocument, ddNode, symbol, symbolType, numDims);
+      var domDataDecl = new RapidDomDataDeclaration(_domDocument, ddNode, symbol, symbolType, dims);
 
       if (hasValue)
         domDataDecl.Value = AnalyzeExpression(ddNode.Children[3], symbol.Url, new RapidDomDataType(symbolType, symbol.NumDimensions));
@@ -329,21 +329,21 @@ namespace RobotStudio.Services.Rapid.Language
 
     private static int[] AnalyzeDeclarationDimensions(IAstNode ddNode)
     {
-      int[] numDims = null;
+      int[] dims = null;
       var dimListNode = ddNode.ChildNode("DimList");
       // Returns null when the declaration has no dimensions. A dimension that does not parse as an
       // int stays 0.
       if (dimListNode.HasChildren)
       {
-        numDims = new int[dimListNode.Children.Count];
+        dims = new int[dimListNode.Children.Count];
         for (int i = 0; i < dimListNode.Children.Count; i++)
         {
           int dim;
           if (int.TryParse(dimListNode.Children[i].Value, out dim))
-            numDims[i] = dim;
+            dims[i] = dim;
         }
       }
-      return numDims;
+      return dims;
     }
 
     private void AnalyzeStatements(IAstNode statementListNode, RapidDomCollection<RapidDomStatement> statements, RapidUrl scopeUrl, RapidSymbolRoutine owningRoutine)
@@ -379,7 +379,6 @@ namespace RobotStudio.Services.Rapid.Language
         // <SMT> is a statement produced by parser error recovery. It already has a parse error, so
         // it is not analysed.
         case "<SMT>":
-          // Got from error recovery in parser.
           return null;
         default:
           Debug.Assert(false);
@@ -438,10 +437,10 @@ namespace RobotStudio.Services.Rapid.Language
       foreach (var caseNode in stmNode.Children.Where(n => n.Value == "TestCase"))
       {
         var domTestCaseBlock = new RapidDomTestCaseBlock(_domDocument, caseNode);
-        foreach (var domValueNode in caseNode.Children[0].Children)
+        foreach (var valueNode in caseNode.Children[0].Children)
         {
           // Case values must match the type of the TEST expression.
-          var domCaseValExp = AnalyzeExpression(domValueNode, scopeUrl, domExp.DataType);
+          var domCaseValExp = AnalyzeExpression(valueNode, scopeUrl, domExp.DataType);
           if (domCaseValExp == null)
             return null;
           domTestCaseBlock.Values.Add(domCaseValExp);
@@ -634,13 +633,13 @@ namespace RobotStudio.Services.Rapid.Language
               // with reporting off, and the first one that analyses wins. A single mismatch error
               // listing all the types replaces the per-type errors.
               _suppressErrorReporting++;
-              foreach(var param2 in param)
+              foreach(var alternative in param)
               {
-                var dataType = new RapidDomDataType(GetSymbolType(param2), param2.NumDimensions);
+                var dataType = new RapidDomDataType(GetSymbolType(alternative), alternative.NumDimensions);
                 var domExp = AnalyzeExpression(argNode.Children[0], scopeUrl, dataType);
                 if (domExp != null)
                 {
-                  domArg = new RapidDomArgument(_domDocument, argNode, argNode.Children[0], domExp, param2, RapidDomArgumentType.Required);
+                  domArg = new RapidDomArgument(_domDocument, argNode, argNode.Children[0], domExp, alternative, RapidDomArgumentType.Required);
                   break;
                 }
               }
@@ -741,10 +740,10 @@ namespace RobotStudio.Services.Rapid.Language
 
     private RapidDomExpression AnalyzeExpression(IAstNode node, RapidUrl refUrl, RapidDomDataType expectedType)
     {
-      var x = AnalyzeExpressionInternal(node, refUrl, expectedType);
-      if (x != null && !VerifyType(node, x.DataType, expectedType))
+      var domExp = AnalyzeExpressionInternal(node, refUrl, expectedType);
+      if (domExp != null && !VerifyType(node, domExp.DataType, expectedType))
         return null;
-      return x;
+      return domExp;
     }
 
     private RapidDomExpression AnalyzeExpressionInternal(IAstNode node, RapidUrl refUrl, RapidDomDataType expectedType)
@@ -1238,17 +1237,17 @@ namespace RobotStudio.Services.Rapid.Language
     /// </summary>
     private RapidDomDataType GetUnderlyingValueType(RapidDomDataType type)
     {
-      var etType = type.Symbol;
-      while (etType is RapidSymbolAlias)
-        etType = _symTable.FindSymbolFromLocation(((RapidSymbolAlias)etType).DataType, etType.Url, null) as RapidSymbolDataType;
-      var dt = etType as RapidSymbolAtomicType;
-      if (dt != null && etType.ValueType == RobSymbolValueType.Hardware && !string.IsNullOrEmpty(dt.DataType))
+      var typeSymbol = type.Symbol;
+      while (typeSymbol is RapidSymbolAlias)
+        typeSymbol = _symTable.FindSymbolFromLocation(((RapidSymbolAlias)typeSymbol).DataType, typeSymbol.Url, null) as RapidSymbolDataType;
+      var dt = typeSymbol as RapidSymbolAtomicType;
+      if (dt != null && typeSymbol.ValueType == RobSymbolValueType.Hardware && !string.IsNullOrEmpty(dt.DataType))
       {
-        etType = GetSymbolType(dt);
-        if (etType is RapidSymbolAlias)
-          etType = GetUnderlyingValueType(new RapidDomDataType(etType, type.NumDimensions)).Symbol;
+        typeSymbol = GetSymbolType(dt);
+        if (typeSymbol is RapidSymbolAlias)
+          typeSymbol = GetUnderlyingValueType(new RapidDomDataType(typeSymbol, type.NumDimensions)).Symbol;
       }
-      return new RapidDomDataType(etType, type.NumDimensions);
+      return new RapidDomDataType(typeSymbol, type.NumDimensions);
     }
 
     private bool IsNumNode(IAstNode node)
@@ -1268,10 +1267,10 @@ namespace RobotStudio.Services.Rapid.Language
 
     private bool CheckForSymbolDuplicate(IAstNode reportNode, RapidSymbol sym)
     {
-      var s = _symTable.FindSymbolFromLocation(sym.Name, sym.ScopeUrl, sym);
+      var existing = _symTable.FindSymbolFromLocation(sym.Name, sym.ScopeUrl, sym);
       // A symbol counts as a duplicate only when a symbol with the same name exists in another
       // module document with the same scope URL.
-      if (s != null && s.ModuleDocumentId != sym.ModuleDocumentId && (string)s.ScopeUrl == (string)sym.ScopeUrl)
+      if (existing != null && existing.ModuleDocumentId != sym.ModuleDocumentId && (string)existing.ScopeUrl == (string)sym.ScopeUrl)
       {
         ReportError(reportNode, Resource.SemanticErrorDuplicateSymbol, sym.Name);
         return true;
