@@ -14,7 +14,7 @@ namespace RobotStudio.Services.Rapid
 	{
 		public static async Task<RobSetTextResult> ApplyChangesToController(ICodeDocument doc, bool setFullText)
 		{
-			return await ApplyChangesToController(((ITextDocument)doc).CurrentSnapshot, setFullText);
+			return await ApplyChangesToController(doc.CurrentSnapshot, setFullText);
 		}
 
 		/// <summary>
@@ -254,14 +254,14 @@ namespace RobotStudio.Services.Rapid
 			var rapidParseData = (RapidParseData)doc.ParseData;
 			if (rapidParseData != null && rapidParseData.Ast != null)
 			{
-				var nodesA = rapidParseData.Ast.TraverseTo(editorStart);
-				var nodesB =
+				var startNodes = rapidParseData.Ast.TraverseTo(editorStart);
+				var endNodes =
 					rapidParseData.Ast.TraverseTo(editorStart +
 						editorLength - (editorLength == 0 ? 0 : 1));
 
 				// Pairs up the node paths from the root to the start and end of the change; the
 				// last equal pair is the deepest node that holds both ends.
-				var sharedNodes = nodesA.Zip(nodesB,
+				var sharedNodes = startNodes.Zip(endNodes,
 						(a, b) => new Tuple<IAstNode, IAstNode>(a, b))
 					.Where(t => t.Item1 == t.Item2);
 
@@ -287,13 +287,11 @@ namespace RobotStudio.Services.Rapid
 						useNode = useNode.Parent;
 					}
 
-					var setTextResult = await SetTextRangeToController(doc,
+					return await SetTextRangeToController(doc,
 						editorText, editorStart, editorLength,
 						ctrlText, ctrlStart, ctrlLength,
 						useNode.StartOffset.Value, useNode.EndOffset.Value,
 						RobReplaceMode.Range);
-
-					return setTextResult;
 				}
 			}
 
@@ -362,36 +360,36 @@ namespace RobotStudio.Services.Rapid
 			editorStart = ctrlStart = -1;
 			editorLength = ctrlLength = 0;
 
-			var eds = editorText.Split('\n');
-			var ctrls = ctrlText.Split('\n');
+			var editorLines = editorText.Split('\n');
+			var ctrlLines = ctrlText.Split('\n');
 
-			var minLines = Math.Min(eds.Length, ctrls.Length);
+			var minLines = Math.Min(editorLines.Length, ctrlLines.Length);
 			var minLength = Math.Min(editorText.Length, ctrlText.Length);
 			var lengthOffset = 0;
 
 			var trimOffsetS = 0;
 			for (; trimOffsetS < minLines &&
-				   eds[trimOffsetS] == ctrls[trimOffsetS];
+				   editorLines[trimOffsetS] == ctrlLines[trimOffsetS];
 				trimOffsetS++)
 			{
 				// The +1 counts the '\n' removed by Split, so lengthOffset stays a character index
 				// into the text.
-				lengthOffset += eds[trimOffsetS].Length + 1;
+				lengthOffset += editorLines[trimOffsetS].Length + 1;
 			}
 
-			var trimOffsetE1 = eds.Length - 1;
-			var trimOffsetE2 = ctrls.Length - 1;
+			var trimOffsetE1 = editorLines.Length - 1;
+			var trimOffsetE2 = ctrlLines.Length - 1;
 
-			var editorLength2 = editorText.Length;
-			var ctrlLength2 = ctrlText.Length;
+			var editorEnd = editorText.Length;
+			var ctrlEnd = ctrlText.Length;
 
 			for (; trimOffsetE1 >= trimOffsetS &&
 				   trimOffsetE2 >= trimOffsetS &&
-				   eds[trimOffsetE1] == ctrls[trimOffsetE2];
+				   editorLines[trimOffsetE1] == ctrlLines[trimOffsetE2];
 				trimOffsetE1--, trimOffsetE2--)
 			{
-				editorLength2 -= eds[trimOffsetE1].Length + 1;
-				ctrlLength2 -= ctrls[trimOffsetE2].Length + 1;
+				editorEnd -= editorLines[trimOffsetE1].Length + 1;
+				ctrlEnd -= ctrlLines[trimOffsetE2].Length + 1;
 			}
 
 			if (trimOffsetS <= trimOffsetE1 && trimOffsetS <= trimOffsetE2)
@@ -399,40 +397,40 @@ namespace RobotStudio.Services.Rapid
 				for (; lengthOffset < minLength &&
 					   editorText[lengthOffset] == ctrlText[lengthOffset];
 					lengthOffset++);
-				// Turns the lengths into indexes of the last character before the backward
+				// Turns the ends into indexes of the last character before the backward
 				// character scan.
-				editorLength2--;
-				ctrlLength2--;
-				for (; editorLength2 >= lengthOffset &&
-					   ctrlLength2 >= lengthOffset &&
-					   editorText[editorLength2] == ctrlText[ctrlLength2];
-					editorLength2--, ctrlLength2--) ;
+				editorEnd--;
+				ctrlEnd--;
+				for (; editorEnd >= lengthOffset &&
+					   ctrlEnd >= lengthOffset &&
+					   editorText[editorEnd] == ctrlText[ctrlEnd];
+					editorEnd--, ctrlEnd--) ;
 			}
 
-			editorLength = editorLength2 - lengthOffset + 1;
-			ctrlLength = ctrlLength2 - lengthOffset + 1;
+			editorLength = editorEnd - lengthOffset + 1;
+			ctrlLength = ctrlEnd - lengthOffset + 1;
 
 			// -1 marks that the differing span starts past the end of the shorter text.
 			editorStart = ctrlStart = (lengthOffset == 0 ||
 			                           lengthOffset < minLength) ? lengthOffset : -1;
 		}
 
-		private static RobPos IndexToPos(string str, int idx)
+		private static RobPos IndexToPos(string text, int idx)
 		{
-			int i, line = 0, lastLine = 0;
+			int i, line = 0, lineStart = 0;
 
-			// Counts newlines before idx; lastLine is the index just after the latest one. In
+			// Counts newlines before idx; lineStart is the index just after the latest one. In
 			// "ab\ncd", idx 4 gives (2, 2).
 			for (i = 0; i < idx; i++)
 			{
-				if (str[i] == '\n')
+				if (text[i] == '\n')
 				{
 					line++;
-					lastLine = i + 1;
+					lineStart = i + 1;
 				}
 			}
 
-			var column = idx - lastLine;
+			var column = idx - lineStart;
 			return new RobPos(line + 1, column + 1);
 		}
 

@@ -45,12 +45,12 @@ namespace RobotStudio.Services.Rapid
 
 			// The entry is dropped when the last document is released, so a later request builds a
 			// fresh context.
-			var remove = _storedTaskContext.FirstOrDefault(kv =>
+			var key = _storedTaskContext.FirstOrDefault(kv =>
 				kv.Value == this).Key;
 
-			if (remove != null)
+			if (key != null)
 			{
-				_storedTaskContext.Remove(remove);
+				_storedTaskContext.Remove(key);
 				_sourceContext.SymbolTableChanged -= _sourceContext_SymbolTableChanged;
 			}
 		}
@@ -121,24 +121,24 @@ namespace RobotStudio.Services.Rapid
 				RapidTaskContext associatedTaskCtx = null;
 
 				var domain = await conn.GetRetained().GetCfgDomain("SYS");
-				foreach (var d in
+				foreach (var values in
 					domain.Types["CAB_TASK_MODULES"]
 					.Instances.Select(i => i.GetValues()))
 				{
 					string file;
 
-					if (d.TryGetValue("File", out file))
+					if (values.TryGetValue("File", out file))
 					{
 						// A sys.cfg File value such as "HOME:/a/b.mod" becomes "HOME\a\b.mod" and
 						// is matched as a case-insensitive suffix of the full local path.
-						var f = System.IO.Path.Combine(file.Replace(":", "").
+						var relativePath = System.IO.Path.Combine(file.Replace(":", "").
 							Split('/').Select(s => s.Trim()).ToArray());
 
 						if (System.IO.Path.GetFullPath(filePath).
-							EndsWith(f, StringComparison.OrdinalIgnoreCase))
+							EndsWith(relativePath, StringComparison.OrdinalIgnoreCase))
 						{
 							string taskName;
-							if (d.TryGetValue("Task", out taskName) &&
+							if (values.TryGetValue("Task", out taskName) &&
 								!string.IsNullOrEmpty(taskName))
 							{
 								associatedTaskCtx = 
@@ -166,9 +166,9 @@ namespace RobotStudio.Services.Rapid
 			#endregion
 
 			var tasks = await conn.Rapid.GetTaskPanel();
-			var ti = tasks.FirstOrDefault(t => t.IsMotionTask);
+			var motionTask = tasks.FirstOrDefault(t => t.IsMotionTask);
 			// With no motion task an empty context is returned, never null.
-			return ti != null ? ControllerSymbolManager.GetTaskContext(conn, ti.Name) : new RapidTaskContext();
+			return motionTask != null ? ControllerSymbolManager.GetTaskContext(conn, motionTask.Name) : new RapidTaskContext();
 		}
 	}
 }

@@ -38,7 +38,7 @@ namespace RobotStudio.Services.Rapid
 
     internal RapidTaskContext(RobControllerConnection conn, string taskUrl)
     {
-      _taskUrl = (RapidUrl)taskUrl;
+      _taskUrl = taskUrl;
       SetConnection(conn);
       InitRapidRules();
       MetaData = ControllerSymbolManager.GetManager(conn).MetaData;
@@ -59,7 +59,7 @@ namespace RobotStudio.Services.Rapid
 
     public RapidTaskContext(string taskName, string dataDirectory, bool loadAllSymbols)
     {
-      _taskUrl = (RapidUrl)("/RAPID/" + taskName);
+      _taskUrl = "/RAPID/" + taskName;
       // The static symbols and rules are loaded once per process. Later instances reuse them
       // whatever taskName, dataDirectory or loadAllSymbols they pass.
       if (_staticSymbols == null)
@@ -74,18 +74,18 @@ namespace RobotStudio.Services.Rapid
             if (Path.GetFileName(symbolDefFile) != "BaseSys.xml")
               continue;
           }
-          RapidXmlSymbolSet symset = new RapidXmlSymbolSet(XElement.Load(symbolDefFile), (string)_taskUrl);
+          RapidXmlSymbolSet symset = new RapidXmlSymbolSet(XElement.Load(symbolDefFile), _taskUrl);
           var symdictionary = symset.SymbolMap;
           global.AddRange(symdictionary.Values.Where(s => !s.Url.StartsWith(_taskUrl)));
           task.AddRange(symdictionary.Values.Where(s => s.Url.StartsWith(_taskUrl)));
         }
         // Symbols defined in more than one file are kept only once
-        LambdaComparer<RapidSymbol> symbolComparer = new LambdaComparer<RapidSymbol>((a, b) => string.Equals((string)a.Url, (string)b.Url, StringComparison.OrdinalIgnoreCase));
+        LambdaComparer<RapidSymbol> symbolComparer = new LambdaComparer<RapidSymbol>((a, b) => string.Equals(a.Url, b.Url, StringComparison.OrdinalIgnoreCase));
         // Distinct keeps the first symbol seen for each URL, compared ignoring case, so the order
         // in which files are read decides which one wins.
         _staticSymbols = new RapidSymbolTable()
           .SetGlobalSymbols(global.Distinct(symbolComparer))
-          .SetTaskSymbols(task.Distinct(symbolComparer), (string)_taskUrl);
+          .SetTaskSymbols(task.Distinct(symbolComparer), _taskUrl);
       }
       if (_staticRules == null)
       {
@@ -108,7 +108,7 @@ namespace RobotStudio.Services.Rapid
     /// </summary>
     public RapidTaskContext(RapidSymbolTable symTable, string taskUrl)
     {
-      _taskUrl = (RapidUrl)taskUrl;
+      _taskUrl = taskUrl;
       _symboltable = symTable;
       MetaData = new RapidMetaData();
     }
@@ -240,10 +240,10 @@ namespace RobotStudio.Services.Rapid
     /// </summary>
     public void AddRefDocument(ICodeDocument doc)
     {
-      int val;
-      if (_codeDocumentRefCounts.TryGetValue(doc, out val))
+      int refCount;
+      if (_codeDocumentRefCounts.TryGetValue(doc, out refCount))
       {
-        _codeDocumentRefCounts[doc] = val + 1;
+        _codeDocumentRefCounts[doc] = refCount + 1;
         return;
       }
       _codeDocumentRefCounts.Add(doc, 1);

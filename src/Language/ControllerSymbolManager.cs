@@ -113,19 +113,19 @@ namespace RobotStudio.Services.Rapid.Language
         IEnumerable<string> taskNames = await _conn.GetCached().Information.GetTaskNamesAsync();
         // Contexts for tasks the controller no longer has are removed before reloading. Names are
         // compared without regard to case.
-        foreach (var taskName in _taskContexts.ToArray())
+        foreach (var entry in _taskContexts.ToArray())
         {
-          if (!taskNames.Contains(taskName.Key, StringComparer.OrdinalIgnoreCase))
-            _taskContexts.Remove(taskName.Key);
+          if (!taskNames.Contains(entry.Key, StringComparer.OrdinalIgnoreCase))
+            _taskContexts.Remove(entry.Key);
         }
 
         // Load globals again
         await LoadGlobalSymbols();
         
         // Reload task contexts
-        foreach (var taskName in _taskContexts.Values)
+        foreach (var taskCtx in _taskContexts.Values)
         {
-          LoadTaskSymbols(taskName);
+          LoadTaskSymbols(taskCtx);
         }
 
         // Reload the metadata
@@ -262,7 +262,7 @@ namespace RobotStudio.Services.Rapid.Language
         props.Recursive = true;
         props.SymbolTypes = RobSymbolType.All;
 
-        var syms = await _conn.Rapid.SearchSymbols(props); ;
+        var syms = await _conn.Rapid.SearchSymbols(props);
 
         var domSyms = ConvertSymbols(syms.Where(s => s.Url.StartsWith(moduleUrl, StringComparison.OrdinalIgnoreCase)).ToArray());
 
@@ -399,12 +399,11 @@ namespace RobotStudio.Services.Rapid.Language
         if (_conn == null)
           return;
 
-        List<RobSymbol> sysSyms = new List<RobSymbol>();
         string filter = ctx.TaskUrl + "/";
         // Only symbols under this task URL plus "/" are kept, which drops the shared "/RAPID" ones
         // already held as globals.
-        var taskSyms_ = taskSyms1.Concat(taskSyms2).Concat(taskSyms3).Concat(sysSyms).Concat(moduleSyms).Where(s => s.Url.StartsWith(filter, StringComparison.OrdinalIgnoreCase));
-        RobSymbol[] taskSyms = taskSyms_.Distinct().ToArray();
+        var filteredSyms = taskSyms1.Concat(taskSyms2).Concat(taskSyms3).Concat(moduleSyms).Where(s => s.Url.StartsWith(filter, StringComparison.OrdinalIgnoreCase));
+        RobSymbol[] taskSyms = filteredSyms.Distinct().ToArray();
 
         var syms = ConvertSymbols(taskSyms).ToArray();
 
@@ -455,8 +454,8 @@ namespace RobotStudio.Services.Rapid.Language
 
     private IEnumerable<RapidSymbol> ConvertSymbols(IEnumerable<RobSymbol> robSyms)
     {
-      var parameters = robSyms.OfType<RobSymbolParameter>().ToLookup(s => new RapidUrl(((RobSymbol)s).Url).GetParentUrl());
-      var recComponents = robSyms.OfType<RobSymbolRecordComponent>().ToLookup(s => new RapidUrl(((RobSymbol)s).Url).GetParentUrl());
+      var parameters = robSyms.OfType<RobSymbolParameter>().ToLookup(s => new RapidUrl(s.Url).GetParentUrl());
+      var recComponents = robSyms.OfType<RobSymbolRecordComponent>().ToLookup(s => new RapidUrl(s.Url).GetParentUrl());
 
       return robSyms.Select(s => ConvertSymbol(s, parameters, recComponents)).Where(s => s != null);
     }
@@ -482,8 +481,8 @@ namespace RobotStudio.Services.Rapid.Language
 
       RapidUrl url = new RapidUrl(robSym.Url);
 
-      RapidUrl parentUrl = (RapidUrl)url.GetParentUrl();
-      RapidUrl parentParentUrl = (RapidUrl)parentUrl.GetParentUrl();
+      RapidUrl parentUrl = url.GetParentUrl();
+      RapidUrl parentParentUrl = parentUrl.GetParentUrl();
 
       // Symbols directly under "/RAPID", and anything inside "#SYS", count as task objects. For
       // these, Local is forced false and the scope is the grandparent URL.
@@ -585,7 +584,6 @@ namespace RobotStudio.Services.Rapid.Language
           };
           break;
         case RobSymbolType.Module:
-          RobSymbolModule module = (RobSymbolModule)robSym;
           sym = new RapidSymbolModule() { ScopeUrl = parentUrl };
           break;
         default:
@@ -708,20 +706,20 @@ namespace RobotStudio.Services.Rapid.Language
             ILookup<string, RobSymbolParameter> parameters = null;
             if (robSym is RobSymbolProcedure || robSym is RobSymbolFunction)
             {
-              var props2 = new RobSymbolSearchProperties(RobSymbolType.Parameter, RobSymbolSearchMethod.SpecifiedSymbolOnly);
-              props2.BlockUrl = robSym.Url;
+              var props = new RobSymbolSearchProperties(RobSymbolType.Parameter, RobSymbolSearchMethod.SpecifiedSymbolOnly);
+              props.BlockUrl = robSym.Url;
               // All parameters are keyed under the symbol's own URL, which is the key
               // ConvertParameters looks up.
-              parameters = _conn.Rapid.SearchSymbols(props2).Result.OfType<RobSymbolParameter>().ToLookup(s => robSym.Url);
+              parameters = _conn.Rapid.SearchSymbols(props).Result.OfType<RobSymbolParameter>().ToLookup(s => robSym.Url);
             }
 
             ILookup<string, RobSymbolRecordComponent> recComponents = null;
             if (robSym is RobSymbolRecord)
             {
-              var props2 = new RobSymbolSearchProperties(RobSymbolType.RecordComponent, RobSymbolSearchMethod.SpecifiedSymbolOnly);
-              props2.BlockUrl = robSym.Url;
+              var props = new RobSymbolSearchProperties(RobSymbolType.RecordComponent, RobSymbolSearchMethod.SpecifiedSymbolOnly);
+              props.BlockUrl = robSym.Url;
 
-              recComponents = _conn.Rapid.SearchSymbols(props2).Result.OfType<RobSymbolRecordComponent>().ToLookup(s => robSym.Url);
+              recComponents = _conn.Rapid.SearchSymbols(props).Result.OfType<RobSymbolRecordComponent>().ToLookup(s => robSym.Url);
             }
 
             var sym = robSym != null ? ConvertSymbol(robSym, parameters, recComponents) : null;
