@@ -47,7 +47,7 @@ namespace RobotStudio.Services.Rapid {
             _rapidDebuggers.Remove((RobControllerConnection)sender);
         }
 
-        int _subscribtionExecState = -1;
+        int _execStateSubscription = -1;
         private RobControllerConnection _conn;
         private List<string> _excludedFollowPPList;
 
@@ -100,8 +100,8 @@ namespace RobotStudio.Services.Rapid {
         public async Task RunUntilStopped(RobExecutionMode executionMode, IEnumerable<string> readyTasks) {
             // Subscribes once per debugger; the returned handle is kept so later calls skip
             // re-subscribing.
-            if (_subscribtionExecState == -1) {
-                _subscribtionExecState = (int)(await _conn.Rapid.SubscribeOnControllerExecutionState(OnExecStateChanged));
+            if (_execStateSubscription == -1) {
+                _execStateSubscription = await _conn.Rapid.SubscribeOnControllerExecutionState(OnExecStateChanged);
             }
             var tcs = new TaskCompletionSource<object>();
             // Registered before Start so a Stopped notification arriving during start-up is not
@@ -122,8 +122,8 @@ namespace RobotStudio.Services.Rapid {
         /// queries run concurrently per task.
         /// </summary>
         public async Task<IEnumerable<string>> GetSelectedTasks(RobExecutionState state) {
-            var tps = await _conn.Rapid.GetTaskPanel();
-            var selectedTasks = from item in tps
+            var taskPanel = await _conn.Rapid.GetTaskPanel();
+            var selectedTasks = from item in taskPanel
                                 where item.State == RobTaskSelectionState.Selected
                                 select item.Name;
 
@@ -132,8 +132,7 @@ namespace RobotStudio.Services.Rapid {
             var stateTasks = (from grp in propTasks select new { grp.TaskName, StateTask = _conn.Rapid.GetTaskExecutionState(grp.TaskName) }).ToList();
             await Task.WhenAll(from grp in stateTasks select grp.StateTask);
 
-            var selectedStoppedTasks = from grp in stateTasks where grp.StateTask.Result == state select grp.TaskName;
-            return selectedStoppedTasks;
+            return from grp in stateTasks where grp.StateTask.Result == state select grp.TaskName;
         }
 
         public static event Func<RobControllerConnection, Task<CancelEventArgs>> StartingExecution;

@@ -94,20 +94,20 @@ namespace RobotStudio.Services.Rapid
             var moduleUrl = "/RAPID/" + taskName + "/" + moduleName;
 
             // The new procedure goes after the last entry of the declarations block.
-            var ext = await conn.Rapid.GetObjectListExtents(taskName, moduleName, moduleUrl, RobRapidObjectListType.DeclarationsBlock);
+            var extents = await conn.Rapid.GetObjectListExtents(taskName, moduleName, moduleUrl, RobRapidObjectListType.DeclarationsBlock);
 
             //if the module doesn't have any declaration or symbols, the header will be 
             //placed before the first character in the document, and we don't want to end up 
             //with the declaration lines overlapping each other
-            if (ext.LastObject.StartPos.Line == 0)
+            if (extents.LastObject.StartPos.Line == 0)
             {
-                ext.LastObject.EndPos = ext.Range.EndPos;
+                extents.LastObject.EndPos = extents.Range.EndPos;
             }
             var prefix = asLocal ? "LOCAL " : string.Empty;
             // The leading newline keeps the new PROC line off the line of the preceding
             // declaration.
             var text = $"\n{prefix}PROC {procedureName}()\nENDPROC\n";
-            await conn.Rapid.SetTextRange(taskName, moduleName, RobReplaceMode.InsertAfter, ext.LastObject, text, RobQueryMode.False);
+            await conn.Rapid.SetTextRange(taskName, moduleName, RobReplaceMode.InsertAfter, extents.LastObject, text, RobQueryMode.False);
         }
 
 

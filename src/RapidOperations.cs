@@ -19,7 +19,7 @@ namespace RobotStudio.Services.Rapid
 
         private List<Action> _operations = new List<Action>();
         private Dictionary<RapidDomElement, TextEditNode> _insertedElements = new Dictionary<RapidDomElement, TextEditNode>();
-        private Dictionary<IRapidDomCollection, TextEditNode> _lastCollectioNodeDict = new Dictionary<IRapidDomCollection, TextEditNode>();
+        private Dictionary<IRapidDomCollection, TextEditNode> _lastCollectionNodeDict = new Dictionary<IRapidDomCollection, TextEditNode>();
         private HashSet<TextEditNode> _tempNodes = new HashSet<TextEditNode>();
         private HashSet<RapidDomElement> _removedElements = new HashSet<RapidDomElement>();
 
@@ -27,8 +27,8 @@ namespace RobotStudio.Services.Rapid
         {
             _document = doc;
             _originalText = _document.Snapshot.GetText(ActiproSoftware.Text.LineTerminator.Newline);
-            var adoc = _document.Snapshot.Document;            
-            _indent = StringHelper.GetIndentText(adoc.AutoConvertTabsToSpaces, adoc.TabSize, adoc.TabSize);
+            var textDocument = _document.Snapshot.Document;            
+            _indent = StringHelper.GetIndentText(textDocument.AutoConvertTabsToSpaces, textDocument.TabSize, textDocument.TabSize);
         }
 
         public bool IsEmpty
@@ -55,7 +55,7 @@ namespace RobotStudio.Services.Rapid
             _first = new TextEditNode();
             _first.Range = _document.Snapshot.TextRange;
             _insertedElements.Clear();
-            _lastCollectioNodeDict.Clear();
+            _lastCollectionNodeDict.Clear();
             _tempNodes.Clear();
             _removedElements.Clear();
 
@@ -197,8 +197,8 @@ namespace RobotStudio.Services.Rapid
             var next = node.Split(offset);
             // The new element takes the indentation of the text that follows the insertion point,
             // so it lines up with the reference element.
-            string elableText = element.ToString(GetIndentText(next));
-            var insert = node.InsertAfter(elableText);
+            string elementText = element.ToString(GetIndentText(next));
+            var insert = node.InsertAfter(elementText);
             // Add throws if the same element is inserted twice in one transaction.
             _insertedElements.Add(element, insert);
         }
@@ -207,18 +207,18 @@ namespace RobotStudio.Services.Rapid
         {
             var coll = ((RapidDomCollectionElem)reference).Collection;
             var node = GetCollectionNode(coll);
-            string elableText = element.ToString(GetIndentText(node));
-            var insert = node.InsertAfter(elableText);
+            string elementText = element.ToString(GetIndentText(node));
+            var insert = node.InsertAfter(elementText);
             _insertedElements.Add(element, insert);
             // Later appends to the same collection go after this insert, which keeps their queued
             // order.
-            _lastCollectioNodeDict[coll] = insert;
+            _lastCollectionNodeDict[coll] = insert;
         }
 
         private TextEditNode GetCollectionNode(IRapidDomCollection coll)
         {
             TextEditNode node;
-            if (_lastCollectioNodeDict.TryGetValue(coll, out node))
+            if (_lastCollectionNodeDict.TryGetValue(coll, out node))
             {
                 return node;
             }
@@ -231,7 +231,7 @@ namespace RobotStudio.Services.Rapid
                 InsertCollectionPlaceHolderNode(module.DataDeclarations, _indent);
                 InsertCollectionPlaceHolderNode(module.Routines, _indent);
 
-                return _lastCollectioNodeDict[coll];
+                return _lastCollectionNodeDict[coll];
             }
 
             var routine = coll.Parent as RapidDomRoutine;
@@ -240,7 +240,7 @@ namespace RobotStudio.Services.Rapid
                 // Routine statements are indented one level deeper than module members.
                 InsertCollectionPlaceHolderNode(coll, _indent + _indent);
 
-                return _lastCollectioNodeDict[coll];
+                return _lastCollectionNodeDict[coll];
             }
 
             // Only module collections and routine statements can take appended elements.
@@ -264,9 +264,8 @@ namespace RobotStudio.Services.Rapid
 
             var node = _first.Find(offset);
             node.Split(offset);
-            string text = indent + "\n";
-            var insert = node.InsertAfter(text);
-            _lastCollectioNodeDict[coll] = insert;
+            var insert = node.InsertAfter(indent + "\n");
+            _lastCollectionNodeDict[coll] = insert;
             // The placeholder's text only supplies indentation through GetIndentText and is never
             // written out.
             _tempNodes.Add(insert);
@@ -329,15 +328,15 @@ namespace RobotStudio.Services.Rapid
                 return;
             }
 
-            var node1 = _first.Find(range.StartOffset);
-            node1.Split(range.StartOffset);
-            // The search continues from node1 because the end lies at or after the start. The
+            var startNode = _first.Find(range.StartOffset);
+            startNode.Split(range.StartOffset);
+            // The search continues from startNode because the end lies at or after the start. The
             // nodes between the two cut points are unlinked, which drops that text, along with any
             // text inserted inside it.
-            var node2 = node1.Find(range.EndOffset).Split(range.EndOffset);
+            var endNode = startNode.Find(range.EndOffset).Split(range.EndOffset);
 
             // Any inserted node that started inside the range is dropped too.
-            node1.Next = node2;
+            startNode.Next = endNode;
         }
 
         private void AddRemovedElement(RapidDomElement element)
@@ -363,9 +362,7 @@ namespace RobotStudio.Services.Rapid
             // A replacement keeps the surrounding whitespace, so the new text takes the exact
             // place of the old.
             var range = this.GetRange(oldElement, false);
-            string text = newElement.ToString();
-
-            var insert = this.ReplaceText(range, text);
+            var insert = this.ReplaceText(range, newElement.ToString());
             // Recording the insert lets later operations use the replacement as a reference,
             // because it has no AstNode.
             _insertedElements.Add(newElement, insert);
@@ -373,14 +370,14 @@ namespace RobotStudio.Services.Rapid
 
         private TextEditNode ReplaceText(ActiproSoftware.Text.TextRange range, string insertText)
         {
-            var node1 = _first.Find(range.StartOffset);
-            node1.Split(range.StartOffset);
-            var node2 = node1.Find(range.EndOffset).Split(range.EndOffset);
+            var startNode = _first.Find(range.StartOffset);
+            startNode.Split(range.StartOffset);
+            var endNode = startNode.Find(range.EndOffset).Split(range.EndOffset);
           
-            var insert = node1.InsertAfter(insertText);
-            // Linking straight to node2 removes the original span without deleting the inserted
+            var insert = startNode.InsertAfter(insertText);
+            // Linking straight to endNode removes the original span without deleting the inserted
             // text in the same step.
-            insert.Next = node2;
+            insert.Next = endNode;
 
             return insert;
         }

@@ -120,8 +120,8 @@ namespace RobotStudio.Services.Rapid
                 instruction.Hidden = instrInst.GetValue<bool>("hidden",false);
                 // default_struct must be a comma list of integers. Each slot is the generate value
                 // for parameter number slot+1.
-                var defaultStructStr =  instrInst.GetValue("default_struct").Split(',');
-                instruction.ParameterStructure = defaultStructStr.Select(p=>int.Parse(p)).ToArray();
+                var defaultStruct =  instrInst.GetValue("default_struct").Split(',');
+                instruction.ParameterStructure = defaultStruct.Select(p=>int.Parse(p)).ToArray();
                 
                 // The dictionary ignores case, so two routine names that differ only in case make
                 // Add throw.
@@ -200,12 +200,12 @@ namespace RobotStudio.Services.Rapid
                 if (instruction!=null && names.Length>1)
                 {
                  
-                    var param = paramInst["common_space_name"];
-                    RapidRulesParameter orulesParam;
+                    var commonSpaceName = paramInst["common_space_name"];
+                    RapidRulesParameter commonParam;
                     // Each instruction gets its own copy renamed to the part after the first
                     // underscore, so the shared common parameter is not changed.
-                    if (commonParams.TryGetValue(param, out orulesParam))
-                        instruction.Parameters.Add(orulesParam.Copy(names[1]));
+                    if (commonParams.TryGetValue(commonSpaceName, out commonParam))
+                        instruction.Parameters.Add(commonParam.Copy(names[1]));
                 }                
             }
 
@@ -216,10 +216,10 @@ namespace RobotStudio.Services.Rapid
                 _instructions.TryGetValue(paramInst.Name, out instruction);
                 if (instruction!=null )
                 {
-                    var num = int.Parse(paramInst["param_nr"]);
+                    var paramNr = int.Parse(paramInst["param_nr"]);
                     // param_nr is 1-based, so "3" sets slot 2. A value of 1 makes the template
                     // generate the first alternative of that parameter even when it is optional.
-                    instruction.ParameterStructure[num - 1] = 1; // generate; ARG
+                    instruction.ParameterStructure[paramNr - 1] = 1; // generate; ARG
                 }
             }
 
@@ -232,11 +232,11 @@ namespace RobotStudio.Services.Rapid
 
             // Each palette head names another configuration type whose instances are the palette's
             // entries.
-            foreach (var instr in mmcDomain.Types["MMC_PALETTE_HEAD"].Instances)
+            foreach (var paletteHead in mmcDomain.Types["MMC_PALETTE_HEAD"].Instances)
             {
                 var palette = new RapidRulesPalette();
-                palette.Name = instr["name"];
-                var type = instr["type"];
+                palette.Name = paletteHead["name"];
+                var type = paletteHead["type"];
                 var itemType = mmcDomain.Types[type];
                 if (itemType == null)
                     continue; // no entries for this palette, strange, but OK!
@@ -513,7 +513,7 @@ namespace RobotStudio.Services.Rapid
                 case "MMC_SERVICE":
                     return RobClassificationKey.ServiceRoutines;
                 default:
-                    return 0; 
+                    return RobClassificationKey.None;
             }
        }
 
@@ -569,7 +569,7 @@ namespace RobotStudio.Services.Rapid
         /// </summary>
         public static string GenerateDefaultValueForType(string dtName, RapidSymbolTable symTable, string scopeUrl)
         {
-            var dtSymbol = symTable.FindSymbolFromLocation(dtName, (RapidUrl)scopeUrl, null) as RapidSymbolDataType;
+            var dtSymbol = symTable.FindSymbolFromLocation(dtName, scopeUrl, null) as RapidSymbolDataType;
 
             if (dtSymbol==null)
                 return null;

@@ -20,7 +20,7 @@ namespace RobotStudio.Services.Rapid
 		/// symbols this dump covered. Comparison ignores case, matching the way RAPID URLs are
 		/// compared elsewhere.
 		/// </summary>
-		internal HashSet<string> _mySymbols = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+		internal HashSet<string> _dumpedSymbolUrls = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
 		/// <summary>
 		/// Creates new SymbolDumper used to acquire information about RAPID symbols.
@@ -49,34 +49,34 @@ namespace RobotStudio.Services.Rapid
 
 			// Searches both the system level and the task, so built-in symbols and the task's own
 			// symbols land in one list.
-			var refTasks = new string[] { "/RAPID", "/RAPID/" + _taskName };
+			var searchUrls = new string[] { "/RAPID", "/RAPID/" + _taskName };
 
-			var atomicTypesQuery = GetSymbols<RobSymbolAtomic>(RobSymbolType.DATATYPE, refTasks);
+			var atomicTypesQuery = GetSymbols<RobSymbolAtomic>(RobSymbolType.DATATYPE, searchUrls);
 
-			var recordTypesQuery = GetSymbols<RobSymbolRecord>(RobSymbolType.RECORD, refTasks);
+			var recordTypesQuery = GetSymbols<RobSymbolRecord>(RobSymbolType.RECORD, searchUrls);
 
 			var declarationsQuery = GetSymbols<RobSymbolDataDeclaration>(
-				RobSymbolType.DATADECL, refTasks);
+				RobSymbolType.DATADECL, searchUrls);
 
 			var functionsQuery = GetSymbols<RobSymbolFunction>(
-				RobSymbolType.FUNCTION, refTasks);
+				RobSymbolType.FUNCTION, searchUrls);
 
 			var proceduresQuery = GetSymbols<RobSymbolProcedure>(
-				RobSymbolType.PROCEDURE, refTasks);
+				RobSymbolType.PROCEDURE, searchUrls);
 			// Local procedures are searched separately with the Local classification and appended;
 			// a procedure found by both searches appears twice here.
-			proceduresQuery = proceduresQuery.Concat(GetSymbols<RobSymbolProcedure>(RobSymbolType.PROCEDURE, RobClassificationKey.Local, refTasks));
+			proceduresQuery = proceduresQuery.Concat(GetSymbols<RobSymbolProcedure>(RobSymbolType.PROCEDURE, RobClassificationKey.Local, searchUrls));
 			// Adds procedures under the task's #SYS block. Union drops entries whose URL matches
 			// an earlier one ignoring case, and also collapses duplicates already in the list.
 			proceduresQuery = proceduresQuery.Union(GetSymbols<RobSymbolProcedure>(RobSymbolType.PROCEDURE,
-				refTasks[1] + "/#SYS"), new LambdaComparer<RobSymbolProcedure>(
+				searchUrls[1] + "/#SYS"), new LambdaComparer<RobSymbolProcedure>(
 					(RobSymbolProcedure a, RobSymbolProcedure b) => { return string.Equals(a.Url, b.Url, StringComparison.OrdinalIgnoreCase); }
 				)
 			);
 
-			var trapsQuery = GetSymbols<RobSymbolTrap>(RobSymbolType.TRAP, refTasks);
+			var trapsQuery = GetSymbols<RobSymbolTrap>(RobSymbolType.TRAP, searchUrls);
 
-			var aliasesQuery = GetSymbols<RobSymbolAlias>(RobSymbolType.ALIAS, refTasks);
+			var aliasesQuery = GetSymbols<RobSymbolAlias>(RobSymbolType.ALIAS, searchUrls);
 
 			// Record components are fetched per record URL while the XML is built, so each record
 			// type costs one more controller search.
@@ -259,30 +259,30 @@ namespace RobotStudio.Services.Rapid
 		/// </summary>
 		IEnumerable<T> GetSymbols<T>(RobSymbolType type, RobClassificationKey key, params string[] urls) where T : RobSymbol
 		{
-			List<T> l = new List<T>();
+			List<T> symbols = new List<T>();
 			foreach (string url in urls)
 			{
-				RobSymbolSearchProperties prop = new RobSymbolSearchProperties
+				RobSymbolSearchProperties props = new RobSymbolSearchProperties
 				{
 					SymbolTypes = type,
 					BlockUrl = url,
 					Recursive = true,
 					ClassificationKey = key
 				};
-				l.AddRange(_conn.Rapid.SearchSymbols(prop).Result.Cast<T>());
+				symbols.AddRange(_conn.Rapid.SearchSymbols(props).Result.Cast<T>());
 			}
 
 			// Entries in the excluded set must match a symbol URL exactly, since the comparer
 			// belongs to that set and not to this method.
-			IEnumerable<T> x = from s in l
+			IEnumerable<T> included = from s in symbols
 								where !_excludedSymbols.Contains(s.Url)
 								select s;
 			// Enumerating forces the filter here, so every returned URL is recorded even if the
 			// caller never reads the result.
-			foreach (var s in x)
-				_mySymbols.Add(s.Url);
+			foreach (var s in included)
+				_dumpedSymbolUrls.Add(s.Url);
 
-			return x;
+			return included;
 		}
 	}
 }

@@ -40,8 +40,8 @@ namespace RobotStudio.Services.Rapid
             var symbols = symbolDumper.Dump(new HashSet<string>(), new XElement[0]);
             System.IO.File.WriteAllText(System.IO.Path.Combine(_targetDir, "symbols.xml"), symbols.ToString(SaveOptions.None));
 
-            var taskSym = await _conn.GetChildren($"RAPID/{_taskName}");
-            foreach(var mod in taskSym)
+            var modules = await _conn.GetChildren($"RAPID/{_taskName}");
+            foreach(var mod in modules)
             {
                 Logger.AddMessage($"Dumping module {_taskName}/{mod.Name}");
                 // Modules are dumped one at a time in the order the controller lists them.

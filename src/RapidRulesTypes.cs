@@ -42,9 +42,9 @@ namespace RobotStudio.Services.Rapid
     {
       // Shallow copy, so the clone shares NameRule and every other reference with this parameter
       // and only Name differs.
-      RapidRulesParameter rapidRulesParameter = (RapidRulesParameter) this.MemberwiseClone();
-      rapidRulesParameter.Name = newName;
-      return rapidRulesParameter;
+      RapidRulesParameter copy = (RapidRulesParameter) this.MemberwiseClone();
+      copy.Name = newName;
+      return copy;
     }
 
     public override string ToString()
