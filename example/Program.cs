@@ -18,7 +18,7 @@ namespace RapidExample
         {
             AmbientParseRequestDispatcherProvider.Dispatcher = new ThreadedParseRequestDispatcher();
             RapidTaskContext.CodeDocumentFactory = () => new CodeDocument();
-            RapidTaskContext.SyntaxLanguageFactory = (a, b) => new SyntaxLanguage(new RapidLexer(), new RapidParser(), new RapidTokenTaggerProvider());
+            RapidTaskContext.SyntaxLanguageFactory = (_, _) => new SyntaxLanguage(new RapidLexer(), new RapidParser(), new RapidTokenTaggerProvider());
 
             var context = new RapidTaskContext("T_ROB1", ApiConfiguration.DataDirectory, false);
             foreach (string file in args)

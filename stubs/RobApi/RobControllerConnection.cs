@@ -104,12 +104,12 @@ namespace RobotStudio.Services.RobApi
         {
             lock (Sync)
             {
-                if (!CfgDomains.TryGetValue(domain, out RobRetainedCfgDomain d))
-                    CfgDomains.Add(domain, d = new RobRetainedCfgDomain());
-                RobRetainedCfgType ty = d.Types[type];
-                if (ty == null)
-                    d.Types.Add(type, ty = new RobRetainedCfgType());
-                ty.Instances.Add(new RobRetainedCfgInstance(instance, values));
+                if (!CfgDomains.TryGetValue(domain, out RobRetainedCfgDomain cfgDomain))
+                    CfgDomains.Add(domain, cfgDomain = new RobRetainedCfgDomain());
+                RobRetainedCfgType cfgType = cfgDomain.Types[type];
+                if (cfgType == null)
+                    cfgDomain.Types.Add(type, cfgType = new RobRetainedCfgType());
+                cfgType.Instances.Add(new RobRetainedCfgInstance(instance, values));
             }
         }
 
@@ -250,11 +250,11 @@ namespace RobotStudio.Services.RobApi
 
     public class RobFileTransfer
     {
-        private readonly RobControllerConnection _c;
-        internal RobFileTransfer(RobControllerConnection c) { _c = c; }
+        private readonly RobControllerConnection _conn;
+        internal RobFileTransfer(RobControllerConnection conn) { _conn = conn; }
 
         // Path match ignores case; the encoding is ignored.
-        public Task<string> GetText(string path, Encoding encoding) => _c.Run(() => _c.GetFileText(path));
+        public Task<string> GetText(string path, Encoding encoding) => _conn.Run(() => _conn.GetFileText(path));
     }
 
     // Re-entrant: the action simply runs.
@@ -266,16 +266,16 @@ namespace RobotStudio.Services.RobApi
 
     public class RobCachedController
     {
-        internal RobCachedController(RobControllerConnection c) { Information = new RobCachedInformation(c); }
+        internal RobCachedController(RobControllerConnection conn) { Information = new RobCachedInformation(conn); }
         public RobCachedInformation Information { get; }
     }
 
     public class RobCachedInformation
     {
-        private readonly RobControllerConnection _c;
-        internal RobCachedInformation(RobControllerConnection c) { _c = c; }
+        private readonly RobControllerConnection _conn;
+        internal RobCachedInformation(RobControllerConnection conn) { _conn = conn; }
 
-        public Task<IEnumerable<string>> GetTaskNamesAsync() => _c.Run(() => (IEnumerable<string>)_c.Tasks.Select(t => t.Name).ToArray());
-        public Task<string> GetControllerSystemInfoXmlAsync() => _c.Run(() => _c.GetSystemInfoXml());
+        public Task<IEnumerable<string>> GetTaskNamesAsync() => _conn.Run(() => (IEnumerable<string>)_conn.Tasks.Select(t => t.Name).ToArray());
+        public Task<string> GetControllerSystemInfoXmlAsync() => _conn.Run(() => _conn.GetSystemInfoXml());
     }
 }

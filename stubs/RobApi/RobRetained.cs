@@ -10,47 +10,47 @@ namespace RobotStudio.Services.RobApi.Retained
     // A live view over the connection's state, not a snapshot.
     public class RobRetainedController
     {
-        private readonly RobControllerConnection _c;
-        internal RobRetainedController(RobControllerConnection c)
+        private readonly RobControllerConnection _conn;
+        internal RobRetainedController(RobControllerConnection conn)
         {
-            _c = c;
-            State = new RobRetainedState(c);
-            Rapid = new RobRetainedRapid(c);
+            _conn = conn;
+            State = new RobRetainedState(conn);
+            Rapid = new RobRetainedRapid(conn);
         }
 
         public RobRetainedState State { get; }
         public RobRetainedRapid Rapid { get; }
-        public Task<RobEnvironmentVars> EnvironmentVars => Task.FromResult(new RobEnvironmentVars { Internal = _c.InternalDirectory });
+        public Task<RobEnvironmentVars> EnvironmentVars => Task.FromResult(new RobEnvironmentVars { Internal = _conn.InternalDirectory });
 
         // The registered domain, or null.
         public Task<RobRetainedCfgDomain> GetCfgDomain(string name)
         {
-            lock (_c.Sync)
-                return Task.FromResult(_c.CfgDomains.TryGetValue(name, out RobRetainedCfgDomain d) ? d : null);
+            lock (_conn.Sync)
+                return Task.FromResult(_conn.CfgDomains.TryGetValue(name, out RobRetainedCfgDomain d) ? d : null);
         }
     }
 
     public class RobRetainedState
     {
-        private readonly RobControllerConnection _c;
-        internal RobRetainedState(RobControllerConnection c) { _c = c; }
-        public RobControllerState ControllerState => _c.ControllerState;
-        public RobControllerOperatingMode OperatingMode => _c.OperatingMode;
+        private readonly RobControllerConnection _conn;
+        internal RobRetainedState(RobControllerConnection conn) { _conn = conn; }
+        public RobControllerState ControllerState => _conn.ControllerState;
+        public RobControllerOperatingMode OperatingMode => _conn.OperatingMode;
     }
 
     public class RobRetainedRapid
     {
-        private readonly RobControllerConnection _c;
-        internal RobRetainedRapid(RobControllerConnection c) { _c = c; }
+        private readonly RobControllerConnection _conn;
+        internal RobRetainedRapid(RobControllerConnection conn) { _conn = conn; }
 
         public IEnumerable<RobTaskPanelItem> TaskPanel
         {
-            get { lock (_c.Sync) return _c.Tasks.Select(t => t.PanelItem()).ToArray(); }
+            get { lock (_conn.Sync) return _conn.Tasks.Select(t => t.PanelItem()).ToArray(); }
         }
 
         public IEnumerable<RobTask> Tasks
         {
-            get { lock (_c.Sync) return _c.Tasks.ToArray(); }
+            get { lock (_conn.Sync) return _conn.Tasks.ToArray(); }
         }
     }
 

@@ -26,7 +26,7 @@ namespace Rapid.Tests
             return conn.Rapid.GetModuleText("/RAPID/T_ROB1/" + module);
         }
 
-        #region Job 7: instruction rules from the controller's configuration
+        #region Instruction rules from the controller's configuration
         [Fact]
         public async Task ControllerRules_InstructionTextFromTheMmcConfiguration()
         {
@@ -59,7 +59,7 @@ namespace Rapid.Tests
         }
         #endregion
 
-        #region Job 15: module tools
+        #region Module tools
         [Fact]
         public async Task ModuleTools_CreateModuleAndProcedure()
         {
@@ -113,7 +113,7 @@ namespace Rapid.Tests
         }
         #endregion
 
-        #region Job 16: isolated contexts
+        #region Isolated contexts
         [Fact]
         public async Task IsolatedContext_OnePerDocument_LayeredOnTheSourceTable()
         {
@@ -190,7 +190,7 @@ namespace Rapid.Tests
         }
         #endregion
 
-        #region Job 17: symbol dump
+        #region Symbol dump
         static RobControllerConnection DumpController()
         {
             var c = ControllerFixture.Connect();
@@ -256,7 +256,7 @@ namespace Rapid.Tests
         }
         #endregion
 
-        #region Job 18: task dump
+        #region Task dump
         [Fact]
         public async Task TaskDump_WritesSymbolsAndEachNonUserModule()
         {

@@ -13,7 +13,7 @@ using Xunit;
 
 namespace Rapid.Tests
 {
-    // Jobs 1-3: colouring, parsing a module text, module symbols.
+    // Colouring, parsing a module text, module symbols.
     public class LanguageTests
     {
         // "Value(child,child)" form of an AST node.
@@ -39,7 +39,7 @@ namespace Rapid.Tests
             return pd.Ast.ChildNode("RoutineDeclarations").Children[0].ChildNode("StatementList");
         }
 
-        // Job 1: the provider hands out one tagger per document, which classifies the document's tokens.
+        // The provider hands out one tagger per document, which classifies the document's tokens.
         [Fact]
         public void Colouring_TaggerFromProviderClassifiesTokens()
         {
@@ -92,7 +92,7 @@ namespace Rapid.Tests
             Assert.Equal(expected, string.Join(" ", tokens));
         }
 
-        // Job 2: ParseModuleText gives the AST and positioned syntax errors; recovery goes on after each error.
+        // ParseModuleText gives the AST and positioned syntax errors; recovery goes on after each error.
         [Fact]
         public void ParseModuleText_AstErrorsAndRecovery()
         {
@@ -195,7 +195,7 @@ namespace Rapid.Tests
             Assert.Equal(expected, Errors(pd));
         }
 
-        // Job 3: a document opened in a task context gets the symbols of every kind, with duplicate and too-long errors.
+        // A document opened in a task context gets the symbols of every kind, with duplicate and too-long errors.
         [Fact]
         public void ModuleSymbols_AllKindsAndErrors()
         {

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace Rapid.Tests
 {
-    // Job 10: RAPID URLs and name rules.
+    // RAPID URLs and name rules.
     public class NamesTests
     {
         [Fact]

@@ -27,7 +27,7 @@ namespace Rapid.Tests
         {
             AmbientParseRequestDispatcherProvider.Dispatcher = new ThreadedParseRequestDispatcher();
             RapidTaskContext.CodeDocumentFactory = () => new CodeDocument();
-            RapidTaskContext.SyntaxLanguageFactory = (a, b) => new SyntaxLanguage(new RapidLexer(), new RapidParser(), new RapidTokenTaggerProvider());
+            RapidTaskContext.SyntaxLanguageFactory = (_, _) => new SyntaxLanguage(new RapidLexer(), new RapidParser(), new RapidTokenTaggerProvider());
         }
 
         /// <summary>An offline task context over the default data directory (BaseSys.xml only).</summary>
