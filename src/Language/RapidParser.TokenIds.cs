@@ -7,10 +7,10 @@ namespace RobotStudio.Services.Rapid.Language
         /// </summary>
         public static class TokenIds
         {
-            public const int WhiteSpace = 2;
-            public const int NewLine = 3;
+            public const int WhiteSpace = RapidTokenId.Whitespace;
+            public const int NewLine = RapidTokenId.LineTerminator;
             // The statement/declaration terminator ';'.
-            public const int LList = 10;
+            public const int LList = RapidTokenId.SemiColon;
         }
     }
 }
