@@ -41,11 +41,15 @@ namespace RobotStudio.Services.Rapid.Language
                 // restart the wait.
                 if (parseData != null && parseData.Snapshot == _doc.CurrentSnapshot)
                 {
-                    if (parseData.PendingHiddenSymbolsTask != null)
+                    // The hidden-symbols task may return different parse data with a pending task
+                    // of its own, so the tasks are followed until one returns the parse data it was
+                    // taken from, and the checks below use the last result.
+                    while (parseData.PendingHiddenSymbolsTask != null)
                     {
-                        // The hidden-symbols task may return different parse data, so the checks
-                        // below use its result.
-                        parseData = await parseData.PendingHiddenSymbolsTask;
+                        var next = await parseData.PendingHiddenSymbolsTask;
+                        if (next == parseData)
+                            break;
+                        parseData = next;
                     }
 
                     // Errors, a missing AST or failed analysis also end the wait; otherwise it
